@@ -75,7 +75,7 @@ namespace SelreLix
 				DatabaseCfgValues	cfgValues;
 
 				using (new WaitCursor()) {
-					using (SqlProcessor database = new SqlProcessor(m_ConnectionString, readOnly:false)) {
+					using (SqlProcessor database = new SqlProcessor(m_ConnectionString, bCreateTransaction:false)) {
 						cfgValues = PdbDataContext.ReadDatabaseSettings(database, GlobalCfgNames, LocalCfgNames);
 						// Sorted by name so every region ComboBox lists regions alphabetically.
 						m_Regions = PdbDataContext.GetAvailableRegions(database).OrderBy(r => r.Name).ToArray();
@@ -194,7 +194,7 @@ namespace SelreLix
 				DatabaseCfgValues	cfgValues = new DatabaseCfgValues();
 
 				using (new WaitCursor()) {
-					using (SqlProcessor database = new SqlProcessor(m_ConnectionString, readOnly:true)) {
+					using (SqlProcessor database = new SqlProcessor(m_ConnectionString, bCreateTransaction:true)) {
 
 						// region limiting
 						cfgValues.RestrictDbNames = RestrictDbNames_CheckBox.IsChecked;

@@ -7,7 +7,7 @@ using PdbDataModel;
 using PdbDataModel.ChangePackager;
 using PdbDataModel.Entities;
 using PdbLoginCommon;
-using PdbLoginCommon.PdbUserManagement;
+using static PdbLoginCommon.PdbUserManagement;
 using System;
 using System.Collections.Generic;
 using System.Data.Entity;
@@ -115,7 +115,7 @@ ORDER BY ph.ApplyOrder DESC;
                 {
                     fIncludePackage = false;
                 }
-                else if (m_Criteria.Description != null && 0 > packageInfo.Description.IndexOf(m_Criteria.Description, StringComparison.OrdinalIgnoreCase))
+                else if (m_Criteria.Description != null && 0 > (packageInfo.Description?.IndexOf(m_Criteria.Description, StringComparison.OrdinalIgnoreCase) ?? -1))
                 {
                     fIncludePackage = false;
                 }
@@ -616,7 +616,7 @@ ORDER BY ph.ApplyOrder DESC;
                             var order = lookupID(packageID.Value);
                             if (order == null)
                             {
-                                MessageBox.Show(this, $"No package found having ID {packageID.Value.ToString().ToUpperInvariant()}", this.Content.ToString(), MessageBoxButton.OK, MessageBoxImage.Information);
+                                MessageBox.Show(this, $"No package found having ID {packageID.Value.ToString().ToUpperInvariant()}", this.Title, MessageBoxButton.OK, MessageBoxImage.Information);
                                 return;
                             }
                             else

@@ -2565,7 +2565,7 @@ SELECT CASE WHEN(EXISTS
             // A statement-bodied lambda cannot become an expression tree, so this Where runs in
             // memory on every account row. Deleted accounts are dropped. The search is ordinal and
             // case-sensitive on user name, full name and email.
-            accounts = db.PdbUserAccounts.AsNoTracking().Where(
+            accounts = db.PdbUserAccounts.AsNoTracking().AsEnumerable().Where(
               u =>
               {
                 if (u.bIsDel.GetValueOrDefault() != 0)

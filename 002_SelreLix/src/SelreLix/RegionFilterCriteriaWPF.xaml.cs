@@ -1,5 +1,5 @@
 using System.Windows;
-using PdbDataModel.DataFilterCriteria;
+using static PdbDataModel.DataFilterCriteria;
 
 namespace SelreLix
 {

@@ -1,4 +1,4 @@
-using PdbLoginCommon.PdbUserManagement;
+using static PdbLoginCommon.PdbUserManagement;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;

@@ -301,7 +301,7 @@ namespace SelreLix
             // With no login settings or providers, the dialog gets an empty provider list instead
             // of null.
             var providerNames = LoginSettings?.LoginProviders == null ? new string[] { } : LoginSettings.LoginProviders.Select(p => p.Name).ToArray();
-            var ssoWindow = new UserSSOConfigWPF(providerNames) { LoginList = userAccount.ExternalLogins };
+            var ssoWindow = new UserSSOConfigWPF(providerNames) { LoginList = userAccount.ExternalLogins ?? new PdbUserManagement.PdbExternalLogin[] { } };
             ssoWindow.Owner = Window.GetWindow(this);
             // Without this, keyboard input and tab traversal in the WPF window can fail when it is
             // hosted from Windows Forms.

@@ -9,7 +9,7 @@ namespace SelreLix.WebApp.API
 	using System.Threading.Tasks;
 	using CmnGeneral;
 	using CmnWebAPI;
-	using PdbLoginCommon.PdbUserManagement;
+	using static PdbLoginCommon.PdbUserManagement;
 
 	public partial class PdbSyncRemotableClient : ClientBase, IPdbSyncRemotable, IDisposable
 	{
