@@ -67,8 +67,8 @@ namespace SqlServerStandIn
 		bool InTransaction { get; }
 		string DatabaseName { get; }
 		/// <summary>What sp_reset_connection does (the TDS RESETCONNECTION status bit of a pooled
-		/// connection's next request): rolls back an open transaction and restores SET NOCOUNT OFF,
-		/// READ COMMITTED and the default database. Call it before running that request.</summary>
+		/// connection's next request): rolls back an open transaction, drops #temp tables and restores
+		/// SET NOCOUNT OFF and READ COMMITTED. Cheaper than a new session. Call it before that request.</summary>
 		void ResetConnection();
 	}
 

@@ -801,7 +801,7 @@ namespace SqlServerStandIn
 					ResultColumn column = rs.Columns[i];
 					types[i] = TdsTypeInfo.ForColumn(column, rows, i);
 					b.WriteInt32(0); // user type
-					b.WriteUInt16(column.Nullable ? 0x0001 : 0x0000);
+					b.WriteUInt16(0x0001); // every column goes out as a nullable type (INTN, BITN, ...), whose values carry a length
 					types[i].Write(b);
 					b.WriteBVarChar(column.Name ?? "");
 				}

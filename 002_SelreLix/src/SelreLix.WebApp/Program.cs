@@ -1,7 +1,6 @@
 using System;
 using System.Data;
 using System.IO;
-using System.Linq;
 using System.Reflection;
 
 using Microsoft.AspNetCore.Authentication;
@@ -69,8 +68,8 @@ namespace SelreLix.WebApp
 			.ConfigureApplicationPartManager(parts =>
 			{
 				// Only this program's PdbSyncController serves requests, not its base class.
-				foreach (ApplicationPart part in parts.ApplicationParts.Where(p => p.Name != typeof(Program).Assembly.GetName().Name).ToList())
-					parts.ApplicationParts.Remove(part);
+				parts.ApplicationParts.Clear();
+				parts.ApplicationParts.Add(new AssemblyPart(typeof(Program).Assembly));
 			});
 			builder.Services.AddAuthentication(BearerKeyAuthenticationHandler.SchemeName)
 				.AddScheme<AuthenticationSchemeOptions, BearerKeyAuthenticationHandler>(BearerKeyAuthenticationHandler.SchemeName, null);

@@ -358,8 +358,11 @@ namespace SqlServerStandIn
 				pkName = tablePk.ConstraintIdentifier?.Value;
 			}
 			var identCol = def.ColumnDefinitions.FirstOrDefault(c => c.IdentityOptions != null);
+			// An IDENTITY(1,1) key becomes SQLite's INTEGER PRIMARY KEY AUTOINCREMENT; any other
+			// identity is filled by an AFTER INSERT trigger from the counter in _tsql_identity.
 			bool rowidIdentity = identCol != null && pkCols.Count == 1 && string.Equals(pkCols[0], identCol.ColumnIdentifier.Value, StringComparison.OrdinalIgnoreCase)
-				&& TType.FromDataType(identCol.DataType) is TType it && (it.IsInteger || it.IsDecimal);
+				&& TType.FromDataType(identCol.DataType) is TType it && (it.IsInteger || it.IsDecimal)
+				&& LiteralLong(identCol.IdentityOptions.IdentitySeed, 1) == 1 && LiteralLong(identCol.IdentityOptions.IdentityIncrement, 1) == 1;
 			var constraints = new List<(string name, string type)>();
 			var parts = new List<string>();
 			foreach (var cd in def.ColumnDefinitions)
@@ -416,12 +419,7 @@ namespace SqlServerStandIn
 				long seed = LiteralLong(identCol.IdentityOptions.IdentitySeed, 1), incr = LiteralLong(identCol.IdentityOptions.IdentityIncrement, 1);
 				Exec($"INSERT INTO \"{Catalog.MetaIdentity}\" (\"tbl\", \"col\", \"sqltype\", \"seed\", \"incr\", \"last\", \"is_rowid\") VALUES (@t, @c, @ty, @s, @i, @l, @r)",
 					("@t", name), ("@c", col), ("@ty", TType.FromDataType(identCol.DataType).ToString()), ("@s", seed), ("@i", incr), ("@l", seed - incr), ("@r", rowidIdentity ? 1 : 0));
-				if (rowidIdentity)
-				{
-					if (seed != 1)
-						Exec("INSERT INTO sqlite_sequence (\"name\", \"seq\") VALUES (@t, @s)", ("@t", name), ("@s", seed - 1));
-				}
-				else
+				if (!rowidIdentity)
 				{
 					string qt = Catalog.Q(name), qc = Catalog.Q(col), lit = "'" + name.Replace("'", "''") + "'";
 					Exec($@"CREATE TRIGGER {Catalog.Q("_tsql_ident_" + name)} AFTER INSERT ON {qt} FOR EACH ROW BEGIN
@@ -647,7 +645,7 @@ END");
 				new[] { ("object_id", TType.Int), ("name", nv), ("index_id", TType.Int), ("type", tiny), ("type_desc", v60), ("is_unique", TType.Bit), ("is_primary_key", TType.Bit), ("is_disabled", TType.Bit) });
 			AddSystemView("sys.schemas", "SELECT 'dbo' AS \"name\", 1 AS \"schema_id\", 1 AS \"principal_id\" UNION ALL SELECT 'INFORMATION_SCHEMA', 3, 3 UNION ALL SELECT 'sys', 4, 4",
 				new[] { ("name", nv), ("schema_id", TType.Int), ("principal_id", TType.Int) });
-			AddSystemView("sys.databases", "SELECT 'master' AS \"name\", 1 AS \"database_id\", 0 AS \"state\", 'ONLINE' AS \"state_desc\", 160 AS \"compatibility_level\", 'SQL_Latin1_General_CP1_CI_AS' AS \"collation_name\", 0 AS \"is_read_only\" UNION ALL SELECT 'tempdb', 2, 0, 'ONLINE', 160, 'SQL_Latin1_General_CP1_CI_AS', 0 UNION ALL SELECT 'model', 3, 0, 'ONLINE', 160, 'SQL_Latin1_General_CP1_CI_AS', 0 UNION ALL SELECT 'msdb', 4, 0, 'ONLINE', 160, 'SQL_Latin1_General_CP1_CI_AS', 0 UNION ALL SELECT db_name(), 5, 0, 'ONLINE', 160, 'SQL_Latin1_General_CP1_CI_AS', 0",
+			AddSystemView("sys.databases", "SELECT 'master' AS \"name\", 1 AS \"database_id\", 0 AS \"state\", 'ONLINE' AS \"state_desc\", 160 AS \"compatibility_level\", 'SQL_Latin1_General_CP1_CI_AS' AS \"collation_name\", 0 AS \"is_read_only\" UNION ALL SELECT 'tempdb', 2, 0, 'ONLINE', 160, 'SQL_Latin1_General_CP1_CI_AS', 0 UNION ALL SELECT 'model', 3, 0, 'ONLINE', 160, 'SQL_Latin1_General_CP1_CI_AS', 0 UNION ALL SELECT 'msdb', 4, 0, 'ONLINE', 160, 'SQL_Latin1_General_CP1_CI_AS', 0 UNION ALL SELECT db_name(), 5, 0, 'ONLINE', 160, 'SQL_Latin1_General_CP1_CI_AS', 0 WHERE lower(db_name()) NOT IN ('master', 'tempdb', 'model', 'msdb')",
 				new[] { ("name", nv), ("database_id", TType.Int), ("state", tiny), ("state_desc", v60), ("compatibility_level", tiny), ("collation_name", nv), ("is_read_only", TType.Bit) });
 			AddSystemView("sys.columns", $"SELECT o.\"object_id\" AS \"object_id\", p.\"name\" AS \"name\", p.\"cid\" + 1 AS \"column_id\", CASE WHEN p.\"notnull\" = 0 AND i.\"col\" IS NULL AND p.\"pk\" = 0 THEN 1 ELSE 0 END AS \"is_nullable\", CASE WHEN i.\"col\" IS NOT NULL THEN 1 ELSE 0 END AS \"is_identity\", 0 AS \"is_computed\", CASE WHEN ({maxLen}) IS NULL THEN 8 WHEN ({maxLen}) < 0 THEN -1 WHEN lower(p.\"type\") LIKE 'n%' THEN 2 * ({maxLen}) ELSE ({maxLen}) END AS \"max_length\", {dataType} AS \"type_name\" {colJoin}",
 				new[] { ("object_id", TType.Int), ("name", nv), ("column_id", TType.Int), ("is_nullable", TType.Bit), ("is_identity", TType.Bit), ("is_computed", TType.Bit), ("max_length", sint), ("type_name", nv) });

@@ -127,7 +127,8 @@ namespace SqlServerStandIn
 			RollbackAll();
 		}
 
-		/// <summary>What sp_reset_connection does: the state a pooled connection starts with.</summary>
+		/// <summary>What sp_reset_connection does: the state a pooled connection starts with (the
+		/// database chosen by USE stays).</summary>
 		public void ResetConnection()
 		{
 			if (m_TranCount > 0)
@@ -135,7 +136,6 @@ namespace SqlServerStandIn
 			m_NoCount = false;
 			m_XactAbort = false;
 			m_Isolation = IsolationLevel.ReadCommitted;
-			m_DatabaseName = "PdbSync";
 			m_RowCount = 0;
 			m_ScopeIdentity = null;
 			m_Identity = null;

@@ -61,8 +61,11 @@ namespace SelreLix.WebApp
 			// GetPublishedDataSize always counts REGION_CRS_____, so it is always published.
 			string[] regions = settings.Regions.Union(new string[] { PdbDataContext.CrossRegionGUID }).ToArray();
 
+			// Every file is read, compressed and signed first, and the transaction ended, before
+			// anything is written or reported: the package lock is held no longer than the reading.
+			PublishInfo info;
+			Dictionary<string, List<KeyValuePair<string, byte[]>>> regionFiles = new Dictionary<string, List<KeyValuePair<string, byte[]>>>();
 			using (PdbDataContext db = new PdbDataContext(run.ConnectionString, null, false, false, false, false))
-			using (IPublisher publisher = PublishDestination.Parse(settings.Destination).CreatePublisher())
 			{
 				db.AcquirePackageLock();
 
@@ -71,34 +74,13 @@ namespace SelreLix.WebApp
 				if (privateKey == null)
 					throw CmnGeneral.DebugHelp.NEW_EXCEPTION("The private key is missing!");
 				long endingApplyOrder = db._PackageHistory.AsNoTracking().Max(p => (long?)p.ApplyOrder) ?? 0;
-				Dictionary<string, _PackageHistoryEntry> packages = regions.ToDictionary(r => r,
-					r => db.GetLatestMasterPackageAsync(new string[] { r }).GetAwaiter().GetResult());
-				if (packages.Values.Contains(null))
-					throw CmnGeneral.DebugHelp.NEW_EXCEPTION("The package history is empty!");
-				int mainSchema, syncSchema, procSchema;
-				db.GetSchema(out mainSchema, out syncSchema, out procSchema);
+				long startingApplyOrder = endingApplyOrder;
 
-				// The region list and the publish info go first: the publish stays hidden until its regions
-				// are closed, and readers never look for a file that is not there yet (a missing object
-				// is retried for minutes on S3).
-				publisher.SetRegionList(publishTime, regions);
-				publisher.SetPublishInfo(new PublishInfo()
-				{
-					PublishTime = publishTime,
-					Schema = new SchemaInfo() { MainSchema = mainSchema, SyncSchema = syncSchema, ProcSchema = procSchema },
-					StartingApplyOrder = packages.Values.Min(p => p.ApplyOrder),
-					EndingApplyOrder = endingApplyOrder,
-				});
-
-				TaskProgress progress = new TaskProgress("Publishing regions", regions.Length * (schema.TableSyncOrder.Length + 1));
-				run.Marshaller.Report(progress);
-
-				Dictionary<string, long> regionSizes = new Dictionary<string, long>();
 				using (SqlProcessor sp = db.AsSqlProcessor())
 				{
 					foreach (string region in regions)
 					{
-						long regionSize = 0;
+						List<KeyValuePair<string, byte[]>> files = new List<KeyValuePair<string, byte[]>>();
 						foreach (PdbDataContext.TABLE_ID tableID in schema.TableSyncOrder)
 						{
 							run.CancelToken.ThrowIfCancellationRequested();
@@ -113,15 +95,51 @@ namespace SelreLix.WebApp
 							signature.Data.HashValue = PackageSignature.ComputeHash(data);
 							signature.Sign(privateKey);
 
-							regionSize += WritePublishedFile(publisher, publishTime, region, ops.TableName, data);
-							regionSize += WritePublishedFile(publisher, publishTime, region, ops.TableName + "_sig", Encoding.UTF8.GetBytes(signature.ToString()));
-							progress.CompletedOperations++;
-							run.Marshaller.Report(progress);
+							files.Add(new KeyValuePair<string, byte[]>(ops.TableName, data));
+							files.Add(new KeyValuePair<string, byte[]>(ops.TableName + "_sig", Encoding.UTF8.GetBytes(signature.ToString())));
 						}
 
-						regionSize += WritePublishedFile(publisher, publishTime, region, "_PackageData", packages[region].PackageData);
-						regionSize += WritePublishedFile(publisher, publishTime, region, "_PackageSignature", Encoding.UTF8.GetBytes(packages[region].Signature));
-						regionSizes[region] = regionSize;
+						_PackageHistoryEntry package = db.GetLatestMasterPackageAsync(new string[] { region }).GetAwaiter().GetResult();
+						if (package == null)
+							throw CmnGeneral.DebugHelp.NEW_EXCEPTION("The package history is empty!");
+						startingApplyOrder = Math.Min(startingApplyOrder, package.ApplyOrder);
+						files.Add(new KeyValuePair<string, byte[]>("_PackageData", package.PackageData));
+						files.Add(new KeyValuePair<string, byte[]>("_PackageSignature", Encoding.UTF8.GetBytes(package.Signature)));
+						regionFiles[region] = files;
+					}
+				}
+
+				int mainSchema, syncSchema, procSchema;
+				db.GetSchema(out mainSchema, out syncSchema, out procSchema);
+				info = new PublishInfo()
+				{
+					PublishTime = publishTime,
+					Schema = new SchemaInfo() { MainSchema = mainSchema, SyncSchema = syncSchema, ProcSchema = procSchema },
+					StartingApplyOrder = startingApplyOrder,
+					EndingApplyOrder = endingApplyOrder,
+				};
+				db.Commit();
+			}
+
+			using (IPublisher publisher = PublishDestination.Parse(settings.Destination).CreatePublisher())
+			{
+				// The region list and the publish info go first: the publish stays hidden until its regions
+				// are closed, and readers never look for a file that is not there yet (a missing object
+				// is retried for minutes on S3).
+				publisher.SetRegionList(publishTime, regions);
+				publisher.SetPublishInfo(info);
+
+				TaskProgress progress = new TaskProgress("Publishing regions", regionFiles.Values.Sum(f => f.Count));
+				run.Marshaller.Report(progress);
+				foreach (var region in regionFiles)
+				{
+					foreach (var file in region.Value)
+					{
+						run.CancelToken.ThrowIfCancellationRequested();
+						using (PublisherStream stream = new PublisherStream(publisher, publishTime, region.Key, file.Key))
+						{
+							stream.Write(file.Value, 0, file.Value.Length);
+						}
 						progress.CompletedOperations++;
 						run.Marshaller.Report(progress);
 					}
@@ -129,10 +147,8 @@ namespace SelreLix.WebApp
 
 				// REGION_CRS_____ is closed first: every reader of a region's size also reads its size.
 				foreach (string region in regions.OrderBy(r => r == PdbDataContext.CrossRegionGUID ? 0 : 1))
-					publisher.CloseRegion(publishTime, region, regionSizes[region]);
+					publisher.CloseRegion(publishTime, region, regionFiles[region].Sum(f => (long)f.Value.Length));
 				publisher.RemoveOldFiles(PublishedSetsKept, publishTime);
-
-				db.Commit();
 			}
 			return Task.CompletedTask;
 		}
@@ -167,16 +183,6 @@ namespace SelreLix.WebApp
 				}
 			}
 			return rows;
-		}
-
-		/// <summary>Writes one published file through a PublisherStream; returns its length.</summary>
-		private static long WritePublishedFile(IPublisher publisher, DateTime publishTime, string region, string tableName, byte[] data)
-		{
-			using (PublisherStream stream = new PublisherStream(publisher, publishTime, region, tableName))
-			{
-				stream.Write(data, 0, data.Length);
-			}
-			return data.Length;
 		}
 	}
 }
