@@ -25,10 +25,12 @@ namespace SelreLix.Tests
 
 		private readonly string m_DatabaseFile;
 		private readonly TdsServer m_SqlServer;
+		private readonly LicenseServiceStandIn.LicenseServiceServer m_LicenseService;
 		private readonly WebApplication m_App;
 
 		public string ConnectionString { get; }
 		public Uri ServiceUri { get; }
+		public Uri LicenseServiceUri { get; }
 
 		public ServiceFixture()
 		{
@@ -37,10 +39,13 @@ namespace SelreLix.Tests
 			m_SqlServer.Start();
 			ConnectionString = string.Format("Data Source=127.0.0.1,{0};Initial Catalog=PdbSync;User ID=sa;Password=standin;Encrypt=False", m_SqlServer.Port);
 
+			m_LicenseService = LicenseServiceStandIn.LicenseServiceServer.Start(0);
+			LicenseServiceUri = new Uri(m_LicenseService.Address);
+
 			m_App = SelreLix.WebApp.Program.Build(new[]
 			{
 				"--ConnectionStrings:PdbSync=" + ConnectionString,
-				"--SiteLicenseService:Address=http://127.0.0.1:9/SiteLicensing",
+				"--SiteLicenseService:Address=" + m_LicenseService.Address,
 				"--Urls=http://127.0.0.1:0",
 			});
 			SelreLix.WebApp.Program.SetupMaster(AdminName, AdminPassword);
@@ -63,6 +68,7 @@ namespace SelreLix.Tests
 		public void Dispose()
 		{
 			m_App.StopAsync().GetAwaiter().GetResult();
+			m_LicenseService.Dispose();
 			m_SqlServer.Dispose();
 			try { File.Delete(m_DatabaseFile); } catch (IOException) { }
 		}
