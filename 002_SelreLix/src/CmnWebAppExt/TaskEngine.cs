@@ -54,6 +54,7 @@ namespace CmnWebAppExt
 		private readonly Dictionary<string, Func<TaskContext, Task>> m_TaskTypes = new Dictionary<string, Func<TaskContext, Task>>();
 		private readonly Dictionary<long, Func<TaskContext, Task>> m_QueuedBodies = new Dictionary<long, Func<TaskContext, Task>>();
 		private readonly Dictionary<long, CancellationTokenSource> m_Running = new Dictionary<long, CancellationTokenSource>();
+		private readonly HashSet<long> m_CancelledQueued = new HashSet<long>();
 		private bool m_bPumping;
 		private bool m_bKickAgain;
 
@@ -178,6 +179,8 @@ SELECT CAST(SCOPE_IDENTITY() AS BIGINT);",
 				CancellationTokenSource cts;
 				if (m_Running.TryGetValue(taskID, out cts))
 					cts.Cancel();
+				else
+					m_CancelledQueued.Add(taskID);	// a claim between here and the UPDATE below starts it cancelled
 				m_QueuedBodies.Remove(taskID);
 			}
 
@@ -307,6 +310,8 @@ WHERE TaskID = @taskID AND Status = @queued;",
 			{
 				m_QueuedBodies.Remove(task.TaskID);
 				m_Running[task.TaskID] = cts;
+				if (m_CancelledQueued.Remove(task.TaskID))
+					cts.Cancel();
 			}
 
 			TaskContext context = new TaskContext()

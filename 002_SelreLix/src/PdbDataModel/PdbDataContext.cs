@@ -382,9 +382,10 @@ END;", table);
 			return ParseSelectedRegionString(active).ToArray();
 		}
 
+		/// <summary>Adds to the active regions (all available ones while the setting is missing).</summary>
 		public void AddActiveRegions(IEnumerable<string> regions)
 		{
-			IEnumerable<string> active = ParseSelectedRegionString(GetLocalSetting("Active regions"));
+			IEnumerable<string> active = GetActiveRegions();
 			SetLocalSetting("Active regions", MakeSelectedRegionString(active.Union(regions, StringComparer.OrdinalIgnoreCase).ToList()));
 		}
 

@@ -154,10 +154,38 @@ CREATE TABLE [dbo].[PdbJobEquipment] (
 	[JobGUID] uniqueidentifier NOT NULL,
 	[RegionGUID] nvarchar(50) NOT NULL,
 	[EquipmentName] nvarchar(255) NOT NULL,
-	[Quantity] int NOT NULL DEFAULT 1
+	[Quantity] int NOT NULL DEFAULT 1,
+	CONSTRAINT [PdbJobEquipment$PdbJobEquipment_fk_1] FOREIGN KEY ([JobGUID]) REFERENCES [dbo].[PdbJob] ([JobGUID])
 );
 GO
 CREATE INDEX [IX_PdbJobEquipment_JobGUID] ON [dbo].[PdbJobEquipment] ([JobGUID]);
+GO
+--
+-- A job's other rows, deleted with it by FK_CASCADE_PdbJob. ConfigurePublishedDatabase drops the
+-- foreign key above and rewrites the trigger without the PdbJobEquipment delete.
+--
+CREATE TABLE [dbo].[JobAttribute] ([JobGUID] uniqueidentifier NOT NULL);
+GO
+CREATE TABLE [dbo].[JobUserAccount] ([JobGUID] uniqueidentifier NOT NULL);
+GO
+CREATE TABLE [dbo].[PdbJob_Print_Order] ([JobGUID] uniqueidentifier NOT NULL);
+GO
+CREATE TABLE [dbo].[PdbJobInfo] ([JobGUID] uniqueidentifier NOT NULL);
+GO
+CREATE TABLE [dbo].[PdbJobArchive] ([JobGUID] uniqueidentifier NOT NULL);
+GO
+CREATE TRIGGER [dbo].[FK_CASCADE_PdbJob] ON [dbo].[PdbJob]
+INSTEAD OF DELETE AS
+BEGIN
+  SET NOCOUNT ON;
+  DELETE FROM [dbo].[JobAttribute] WHERE [JobGUID] IN (SELECT [JobGUID] FROM [DELETED]);
+  DELETE FROM [dbo].[JobUserAccount] WHERE [JobGUID] IN (SELECT [JobGUID] FROM [DELETED]);
+  DELETE FROM [dbo].[PdbJob_Print_Order] WHERE [JobGUID] IN (SELECT [JobGUID] FROM [DELETED]);
+  DELETE FROM [dbo].[PdbJobEquipment] WHERE [JobGUID] IN (SELECT [JobGUID] FROM [DELETED]);
+  DELETE FROM [dbo].[PdbJobInfo] WHERE [JobGUID] IN (SELECT [JobGUID] FROM [DELETED]);
+  DELETE FROM [dbo].[PdbJobArchive] WHERE [JobGUID] IN (SELECT [JobGUID] FROM [DELETED]);
+  DELETE FROM [dbo].[PdbJob] WHERE [JobGUID] IN (SELECT [JobGUID] FROM [DELETED]);
+END;
 GO
 --
 -- CmnWebAppExt.TaskEngine and DbLogAppender

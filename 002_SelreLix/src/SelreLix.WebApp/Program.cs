@@ -34,7 +34,15 @@ namespace SelreLix.WebApp
 			WebApplication app = Build(args);
 			if (args.Length == 3 && args[0] == "--setup-master")
 			{
-				SetupMaster(args[1], args[2]);
+				try
+				{
+					SetupMaster(args[1], args[2]);
+				}
+				catch (Exception ex)
+				{
+					Console.Error.WriteLine(ex.Message);
+					return 1;
+				}
 				Console.WriteLine("The database is set up as a master.");
 				return 0;
 			}

@@ -1644,7 +1644,7 @@ BEGIN
   -- Insert a new record
   --
   INSERT INTO _ActiveSessionData(SessionID, ApplyOrder, PackageData, Signature)
-  VALUES (@sessionID, @applyOrder, (CASE WHEN (@data IS NULL) THEN NULL ELSE 0x END), ISNULL(@signature, N''));
+  VALUES (@sessionID, @applyOrder, 0x, ISNULL(@signature, N''));
 END;
 
 IF( @data IS NOT NULL )
@@ -1737,7 +1737,13 @@ WHERE SessionID = @sessionID;
 
     public long[] GetSessions(string userGUID=null)
     {
-      return null;
+      SetSecurityPrincipal();
+
+      PdbUserManagement.RequirePrivilege(PDB_PRIVILEGE_LEVEL.User);
+
+      // The open (not yet finalized) sessions, of userGUID when given.
+      using (PdbDataContext db = CreateContext())
+        return db.GetOpenSessions(userGUID);
     }
 
     public void GetSessionInfo(long sessionID, out string userGUID, out string comments, out DateTime lastActiveTime, out DateTime? completedTime)

@@ -493,6 +493,17 @@ namespace SqlServerStandIn
 				}
 				case JoinParenthesisTableReference jp:
 					return "(" + TableRef(jp.Join, scope) + ")";
+				case SchemaObjectFunctionTableReference fr when fr.SchemaObject.BaseIdentifier.Value.Equals("dm_db_index_physical_stats", StringComparison.OrdinalIgnoreCase):
+				{
+					// SQLite keeps no fragmentation figures: every index of sys.indexes reads as unfragmented.
+					string alias = fr.Alias?.Value ?? "dm_db_index_physical_stats";
+					var ti = new TableInfo { Name = alias, SqlName = Q(alias) };
+					ti.Columns.Add(new ColumnInfo { Name = "object_id", Type = TType.Int });
+					ti.Columns.Add(new ColumnInfo { Name = "index_id", Type = TType.Int });
+					ti.Columns.Add(new ColumnInfo { Name = "avg_fragmentation_in_percent", Type = TType.Float });
+					AddSource(scope, ti, alias);
+					return "(SELECT \"object_id\", \"index_id\", 0.0 AS \"avg_fragmentation_in_percent\" FROM " + Q("_tsql_sys_sys_indexes") + ") AS " + Q(alias);
+				}
 				default:
 					throw NotSupported(tr, "this table reference");
 			}
@@ -1055,6 +1066,12 @@ namespace SqlServerStandIn
 				case "object_id":
 					type = TType.Int;
 					return "object_id(" + string.Join(", ", prm.Select((p, i) => arg(i))) + ")";
+				case "object_name":
+					type = new TType("nvarchar", 128);
+					return "(SELECT \"name\" FROM " + Q(Catalog.MetaObjects) + " WHERE \"object_id\" = " + arg(0) + ")";
+				case "object_schema_name":
+					type = new TType("nvarchar", 128);
+					return "(SELECT 'dbo' FROM " + Q(Catalog.MetaObjects) + " WHERE \"object_id\" = " + arg(0) + ")";
 				case "db_name":
 					type = new TType("nvarchar", 128);
 					return "db_name(" + string.Join(", ", prm.Select((p, i) => arg(i))) + ")";

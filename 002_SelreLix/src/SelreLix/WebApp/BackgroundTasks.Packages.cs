@@ -3,14 +3,15 @@ using System.Data;
 using System.Threading.Tasks;
 using CmnDatabaseExt;
 using CmnWebAppExt;
+using PdbDataModel;
 
 namespace SelreLix.WebApp
 {
 	//=================================================================================================
 	/// <summary>
 	/// Package tasks: applying an uploaded session, packaging local changes, re-applying rejected
-	/// changes. The starters are complete; the bodies belong to the package issue and throw
-	/// NotSupportedException until it lands (the task then ends ERROR with that message).
+	/// changes. Each body does its work in one PdbDataContext transaction (the data-side methods
+	/// take the package lock).
 	/// </summary>
 	//=================================================================================================
 	public static partial class BackgroundTasks
@@ -52,22 +53,53 @@ namespace SelreLix.WebApp
 			return QueueTask(engine, "ReapplyRejectedChanges", new ReapplyRejectedChangesSettings() { PackageID = packageID });
 		}
 
+		/// <summary>
+		/// Applies the packages of a finalized session (PdbDataContext.ApplySessionData: signature and
+		/// hash checked, row changes applied, appended to the history, session removed) in one
+		/// transaction, committed, or rolled back when the session was finalized with rollback.
+		/// Cancellation is seen between packages.
+		/// </summary>
 		[TaskBody("ApplySessionData")]
 		private static Task ApplySessionDataBody(TaskRun run)
 		{
-			throw new NotSupportedException("Applying session data is not implemented yet.");
+			ApplySessionDataSettings settings = run.GetSettings<ApplySessionDataSettings>();
+			using (PdbDataContext db = new PdbDataContext(run.ConnectionString, null, false, false, false, false))
+			{
+				// No progress is stored while the transaction is open: that write would wait for it.
+				run.CancelToken.ThrowIfCancellationRequested();
+				db.ApplySessionData(settings.SessionID, (done, total) => run.CancelToken.ThrowIfCancellationRequested());
+				if (settings.Rollback)
+					db.Rollback();
+				else
+					db.Commit();
+			}
+			return Task.CompletedTask;
 		}
 
+		/// <summary>Turns the unpackaged local changes into one signed active package.</summary>
 		[TaskBody("PackageLocalChanges")]
 		private static Task PackageLocalChangesBody(TaskRun run)
 		{
-			throw new NotSupportedException("Packaging local changes is not implemented yet.");
+			PackageLocalChangesSettings settings = run.GetSettings<PackageLocalChangesSettings>();
+			using (PdbDataContext db = new PdbDataContext(run.ConnectionString, null, false, false, false, false))
+			{
+				db.PackageLocalChanges(settings.Description);
+				db.Commit();
+			}
+			return Task.CompletedTask;
 		}
 
+		/// <summary>Applies the changes of a package that could not be applied before, again.</summary>
 		[TaskBody("ReapplyRejectedChanges")]
 		private static Task ReapplyRejectedChangesBody(TaskRun run)
 		{
-			throw new NotSupportedException("Re-applying rejected changes is not implemented yet.");
+			ReapplyRejectedChangesSettings settings = run.GetSettings<ReapplyRejectedChangesSettings>();
+			using (PdbDataContext db = new PdbDataContext(run.ConnectionString, null, false, false, false, false))
+			{
+				db.ReapplyUnresolvedChanges(settings.PackageID);
+				db.Commit();
+			}
+			return Task.CompletedTask;
 		}
 
 		/// <summary>

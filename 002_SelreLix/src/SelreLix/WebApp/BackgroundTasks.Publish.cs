@@ -57,7 +57,9 @@ namespace SelreLix.WebApp
 		private static Task PublishRegionsBody(TaskRun run)
 		{
 			PublishRegionsSettings settings = run.GetSettings<PublishRegionsSettings>();
-			DateTime publishTime = DateTime.SpecifyKind(settings.PublishTime, DateTimeKind.Utc);
+			// Whole seconds, as in the publish's folder name: the time comes back from clients (BSON keeps
+			// milliseconds) and GetPublishApplyFrameAsync matches it exactly.
+			DateTime publishTime = new DateTime(settings.PublishTime.Ticks - settings.PublishTime.Ticks % TimeSpan.TicksPerSecond, DateTimeKind.Utc);
 			// GetPublishedDataSize always counts REGION_CRS_____, so it is always published.
 			string[] regions = settings.Regions.Union(new string[] { PdbDataContext.CrossRegionGUID }).ToArray();
 
