@@ -1,7 +1,8 @@
 // A stand-in for the licence service, used for tests and local runs only. It ALWAYS REFUSES: it
-// serves the SOAP actions of RaldaVo.SiteLicensing.ISiteLicensingService (BasicHttpBinding, SOAP 1.1)
-// and grants no licence, registers no machine and accepts no connection check. The real service
-// is not available here, and nothing this stand-in answers can be used to pass a licence check.
+// serves the SiteLicense action of RaldaVo.SiteLicensing.ISiteLicensingService (BasicHttpBinding,
+// SOAP 1.1), the one action the relay calls, and grants no licence and registers no machine. The
+// real service is not available here, and nothing this stand-in answers can be used to pass a
+// licence check.
 using System;
 using System.IO;
 using System.Linq;
@@ -22,19 +23,14 @@ using Microsoft.Extensions.Logging;
 namespace LicenseServiceStandIn
 {
 	/// <summary>
-	/// Listens on 127.0.0.1:port and answers every SOAP action of ISiteLicensingService with a
-	/// refusal, in the message format of RaldaVo.SiteLicensing:
-	/// <list type="bullet">
-	/// <item>SiteLicense / SiteLicenseLocal: a failed ValidResponse of the request's code, echoing its
-	/// time, for example "FTL&lt;time&gt;\tN\t005". The relay hands this back to the client as it came,
-	/// so the client reads "refused" with a reason. The service has a quota of zero seats: FTL gets
-	/// LICENSE_QUOTA_FULL (5), LUP MACHINE_ID_NOT_REGISTERED (2), CON INVALID_SITE_KEY (4); any
-	/// other request gets "INV", as the relay answers requests it does not understand.</item>
-	/// <item>CheckConnection: "CON&lt;time&gt;\tN\t004", not OK.</item>
-	/// <item>Test: "TSTN" and a message saying every request is refused (a failed TestConnectionResponse).</item>
-	/// </list>
+	/// Listens on 127.0.0.1:port and answers the SiteLicense action of ISiteLicensingService with a
+	/// refusal, in the message format of RaldaVo.SiteLicensing: a failed ValidResponse of the
+	/// request's code, echoing its time, for example "FTL&lt;time&gt;\tN\t005". The relay hands this
+	/// back to the client as it came, so the client reads "refused" with a reason. The service has a
+	/// quota of zero seats: FTL gets LICENSE_QUOTA_FULL (5), LUP MACHINE_ID_NOT_REGISTERED (2); any
+	/// other request gets "INV", as the relay answers requests it does not understand.
 	/// A refusal is an answer, not a SOAP fault: a fault would reach the relay as a failure to talk
-	/// to the service. Faults are sent only for requests that are not one of the four actions.
+	/// to the service. Faults are sent only for requests that are not the SiteLicense action.
 	/// </summary>
 	public sealed class LicenseServiceServer : IDisposable
 	{
@@ -42,9 +38,6 @@ namespace LicenseServiceStandIn
 		public const string ContractNamespace = "http://www.licensing-service.example/licensing/";
 
 		private const string SoapNamespace = "http://schemas.xmlsoap.org/soap/envelope/";
-
-		/// <summary>Message of the Test action.</summary>
-		public const string RefusalText = "This licence service is a stand-in that refuses every request.";
 
 		private const char SEPARATOR = '\t';
 
@@ -110,41 +103,29 @@ namespace LicenseServiceStandIn
 				await WriteFaultAsync(context, "Unknown action \"" + action + "\".");
 				return;
 			}
-			string result;
-			switch (operation) {
-				case "SiteLicense":
-				case "SiteLicenseLocal":
-				case "CheckConnection":
-					byte[] command = Convert.FromBase64String((string)call.Element(XName.Get("CommandData", ContractNamespace)) ?? "");
-					string answer = Refuse(operation == "CheckConnection" ? "CON" : null, Encoding.ASCII.GetString(command));
-					result = Convert.ToBase64String(Encoding.ASCII.GetBytes(answer));
-					break;
-				case "Test":
-					result = "TSTN" + RefusalText;
-					break;
-				default:
-					await WriteFaultAsync(context, "Unknown action \"" + action + "\".");
-					return;
+			if (operation != "SiteLicense") {
+				await WriteFaultAsync(context, "Unknown action \"" + action + "\".");
+				return;
 			}
-			await WriteResultAsync(context, operation, result);
+			byte[] command = Convert.FromBase64String((string)call.Element(XName.Get("CommandData", ContractNamespace)) ?? "");
+			string answer = Refuse(Encoding.ASCII.GetString(command));
+			await WriteResultAsync(context, operation, Convert.ToBase64String(Encoding.ASCII.GetBytes(answer)));
 		}
 
 		/// <summary>
 		/// The refusal of one command text ("&lt;code&gt;&lt;SiteLicense&gt;\t&lt;TimeInSec&gt;..."), as the
-		/// answer of the given code, or of the command's own code when code is null.
+		/// answer of the command's own code.
 		/// </summary>
-		private static string Refuse(string code, string command)
+		private static string Refuse(string command)
 		{
 			string commandCode = command.Length < 3 ? command : command.Substring(0, 3);
 			string[] fields = command.Substring(commandCode.Length).Split(SEPARATOR);
 			string time = fields.Length > 1 ? fields[1] : "";
-			switch (code ?? (fields.Length > 1 ? commandCode : "")) {
+			switch (fields.Length > 1 ? commandCode : "") {
 				case "FTL":
 					return "FTL" + time + SEPARATOR + "N" + SEPARATOR + "005";	// LICENSE_QUOTA_FULL
 				case "LUP":
 					return "LUP" + time + SEPARATOR + "N" + SEPARATOR + "002";	// MACHINE_ID_NOT_REGISTERED
-				case "CON":
-					return "CON" + time + SEPARATOR + "N" + SEPARATOR + "004";	// INVALID_SITE_KEY
 				default:
 					// Not understood, or without SiteLicense and TimeInSec.
 					return "INV";

@@ -1,10 +1,9 @@
 // A stand-in for Amazon S3, used for tests and local runs only. No credentials or signatures are
 // checked and every bucket exists. It answers the calls AmazonS3Publisher makes: ListObjectsV2
-// (prefix, delimiter, max-keys, continuation), GetObject, PutObject (plain or aws-chunked body) and
-// DeleteObjects, with path-style (http://127.0.0.1:PORT/bucket/key) or virtual-host-style
-// (Host: bucket.127.0.0.1:PORT) addressing. The AWS SDK is pointed at it with the environment
-// variable AWS_ENDPOINT_URL_S3=http://127.0.0.1:PORT; with an IP address there the SDK (3.7)
-// addresses buckets path-style (with "localhost" it would ask for bucket.localhost).
+// (prefix, delimiter, max-keys), GetObject, PutObject (plain or aws-chunked body) and
+// DeleteObjects, with path-style addressing (http://127.0.0.1:PORT/bucket/key). The AWS SDK is
+// pointed at it with the environment variable AWS_ENDPOINT_URL_S3=http://127.0.0.1:PORT; with an IP
+// address there the SDK (3.7) addresses buckets path-style.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -34,9 +33,6 @@ namespace S3StandIn
 
 		/// <summary>The port listened on (the one picked when 0 was given).</summary>
 		public int Port { get; private set; }
-
-		/// <summary>When set, each request (and each failure) is written here as one line.</summary>
-		public TextWriter Log { get; set; }
 
 		/// <summary>http://127.0.0.1:PORT, the value for AWS_ENDPOINT_URL_S3.</summary>
 		public string Url
@@ -80,9 +76,6 @@ namespace S3StandIn
 			try
 			{
 				GetBucketAndKey(ctx, out string bucket, out string key);
-				Log?.WriteLine("{0} {1} Host={2} sha256={3} encoding={4}", ctx.Request.Method,
-					ctx.Features.Get<IHttpRequestFeature>().RawTarget, ctx.Request.Host,
-					ctx.Request.Headers["x-amz-content-sha256"].ToString(), ctx.Request.Headers["Content-Encoding"].ToString());
 				var query = ctx.Request.Query;
 				string method = ctx.Request.Method;
 				if (bucket.Length == 0)
@@ -100,15 +93,13 @@ namespace S3StandIn
 			}
 			catch (Exception e)
 			{
-				Log?.WriteLine("failed: " + e);
 				if (!ctx.Response.HasStarted)
 					await WriteError(ctx, 500, "InternalError", e.Message, ctx.Request.Path);
 			}
 		}
 
 		/// <summary>
-		/// Virtual-host style when the host name is "bucket.&lt;host&gt;" (anything but an IP address or "localhost"),
-		/// path style otherwise. The key comes from the raw request target, each %XX decoded once.
+		/// Path style: /bucket/key. The key comes from the raw request target, each %XX decoded once.
 		/// </summary>
 		private static void GetBucketAndKey(HttpContext ctx, out string bucket, out string key)
 		{
@@ -116,18 +107,9 @@ namespace S3StandIn
 			int queryPos = target.IndexOf('?');
 			string path = queryPos >= 0 ? target.Substring(0, queryPos) : target;
 			path = path.StartsWith("/") ? path.Substring(1) : path;
-			string host = ctx.Request.Host.Host;
-			if (!IPAddress.TryParse(host, out _) && host != "localhost" && host.Contains('.'))
-			{
-				bucket = host.Substring(0, host.IndexOf('.'));
-				key = Uri.UnescapeDataString(path);
-			}
-			else
-			{
-				int slash = path.IndexOf('/');
-				bucket = Uri.UnescapeDataString(slash >= 0 ? path.Substring(0, slash) : path);
-				key = slash >= 0 ? Uri.UnescapeDataString(path.Substring(slash + 1)) : "";
-			}
+			int slash = path.IndexOf('/');
+			bucket = Uri.UnescapeDataString(slash >= 0 ? path.Substring(0, slash) : path);
+			key = slash >= 0 ? Uri.UnescapeDataString(path.Substring(slash + 1)) : "";
 		}
 
 		//-------------------------------------------------------------------------------------------------------------
@@ -172,44 +154,26 @@ namespace S3StandIn
 		}
 
 		/// <summary>
-		/// Keys and common prefixes are counted together against max-keys (at most 1000). The continuation token
-		/// is the last key or common prefix returned, base64-encoded; a common prefix given back skips every key
-		/// below it.
+		/// Keys and common prefixes are counted together against max-keys (at most 1000).
 		/// </summary>
 		private async Task ListObjectsV2(HttpContext ctx, string bucket)
 		{
 			var query = ctx.Request.Query;
 			string prefix = query["prefix"].FirstOrDefault() ?? "";
 			string delimiter = query["delimiter"].FirstOrDefault() ?? "";
-			string token = query["continuation-token"].FirstOrDefault();
-			string startAfter = query["start-after"].FirstOrDefault();
 			bool bUrlEncode = query["encoding-type"] == "url";
 			int maxKeys = 1000;
 			if (query.ContainsKey("max-keys"))
 				maxKeys = Math.Min(1000, int.Parse(query["max-keys"], CultureInfo.InvariantCulture));
 
-			string after = startAfter;
-			bool bAfterIsPrefix = false;
-			if (!string.IsNullOrEmpty(token))
-			{
-				string decoded = Encoding.UTF8.GetString(Convert.FromBase64String(token));
-				bAfterIsPrefix = decoded[0] == 'P';
-				after = decoded.Substring(1);
-			}
-
 			Func<string, string> enc = s => bUrlEncode ? Uri.EscapeDataString(s) : s;
 			var contents = new List<XElement>();
 			var prefixes = new List<XElement>();
-			string last = null;
-			bool bLastIsPrefix = false;
 			string lastPrefix = null;
 			bool bTruncated = false;
 			int count = 0;
 			foreach (FolderStore.ObjectEntry entry in m_Store.List(bucket, prefix))
 			{
-				if (after != null && (string.CompareOrdinal(entry.Key, after) <= 0
-					|| (bAfterIsPrefix && entry.Key.StartsWith(after, StringComparison.Ordinal))))
-					continue;
 				string commonPrefix = null;
 				if (delimiter.Length > 0)
 				{
@@ -228,8 +192,7 @@ namespace S3StandIn
 				if (commonPrefix != null)
 				{
 					prefixes.Add(new XElement(S3NS + "CommonPrefixes", new XElement(S3NS + "Prefix", enc(commonPrefix))));
-					last = lastPrefix = commonPrefix;
-					bLastIsPrefix = true;
+					lastPrefix = commonPrefix;
 				}
 				else
 				{
@@ -238,8 +201,6 @@ namespace S3StandIn
 						new XElement(S3NS + "LastModified", entry.LastModifiedUtc.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture)),
 						new XElement(S3NS + "Size", entry.Size),
 						new XElement(S3NS + "StorageClass", "STANDARD")));
-					last = entry.Key;
-					bLastIsPrefix = false;
 				}
 			}
 
@@ -251,10 +212,6 @@ namespace S3StandIn
 				bUrlEncode ? new XElement(S3NS + "EncodingType", "url") : null,
 				new XElement(S3NS + "KeyCount", count),
 				new XElement(S3NS + "IsTruncated", bTruncated ? "true" : "false"),
-				string.IsNullOrEmpty(token) ? null : new XElement(S3NS + "ContinuationToken", token),
-				bTruncated ? new XElement(S3NS + "NextContinuationToken",
-					Convert.ToBase64String(Encoding.UTF8.GetBytes((bLastIsPrefix ? "P" : "K") + last))) : null,
-				startAfter == null ? null : new XElement(S3NS + "StartAfter", enc(startAfter)),
 				contents,
 				prefixes);
 			await WriteXml(ctx, 200, result);

@@ -15,14 +15,5 @@ namespace SelreLix.Tests
 
 			Assert.Equal(values.Length, values.Select(v => v.ToLowerInvariant()).Distinct().Count());
 		}
-
-		[Fact]
-		public void SelreLixAssemblyCarriesTheProductVersion()
-		{
-			Assembly asm = typeof(RaldaVo.SiteLicensing.LicenseCmdFactory).Assembly;
-
-			Assert.Equal(new System.Version(ConstDef.Str.ASSEMBLY_VERSION_STR), asm.GetName().Version);
-			Assert.Equal(ConstDef.Str.ASSEMBLY_COMPANY, asm.GetCustomAttribute<AssemblyCompanyAttribute>().Company);
-		}
 	}
 }

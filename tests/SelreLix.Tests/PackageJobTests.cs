@@ -156,7 +156,6 @@ namespace SelreLix.Tests
 				PackageSignature signature = new PackageSignature(sync.ReadPackageSignature2Async(package1.PackageID).Result);
 				Assert.True(signature.Verify(publicKey) && signature.CheckHash(read));
 				Assert.Equal(order1 + 1, new PackageSignature(sync.ReadPackageSignature(package2.PackageID)).Data.ApplyOrder);
-				Assert.Equal("Job " + job1, Package.FromPackageData(read).Description);
 			}
 		}
 

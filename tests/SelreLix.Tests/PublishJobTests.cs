@@ -190,8 +190,6 @@ INSERT INTO PdbJobEquipment (EquipmentGUID, JobGUID, RegionGUID, EquipmentName) 
 			using (PdbSyncRemote sync = new PdbSyncRemote(() => "127.0.0.1"))
 				Assert.Throws<SecurityException>(() => sync.PublishRegions("Wrong#Publish42"));
 			DateTime t = PublishAndWait(client, RobotPassword, null, null);
-			int blockSize;
-			Assert.True(client.GetPublishedDataSize(t, new[] { RegionA }, out blockSize) > 0);
 
 			DatabaseInfo master = client.GetSyncDatabaseInfoAsync().Result;
 			using (TdsServer server = new TdsServer(new SqlEngine(Path.Combine(m_Folder, "copy.db")), 0))

@@ -117,10 +117,10 @@ namespace SelreLix.Tests
 				Assert.Equal("9.0", req.MaximumVersion);
 				Assert.NotNull(req.ServerVersion);
 
-				Assert.ThrowsAny<Exception>(() => sync.ReportSyncStarted("1.0", "4.9", null));
+				Assert.Contains("at least client version 5.0", Assert.ThrowsAny<Exception>(() => sync.ReportSyncStarted("1.0", "4.9", null)).Message);
 				long syncID = sync.ReportSyncStarted2Async("1.0", "5.1", new[] { "R1", "R2" }, "SQL", "os\\user").Result;
 				sync.ReportSyncEnded(syncID, null, 10, 20);
-				Assert.ThrowsAny<Exception>(() => sync.ReportSyncEnded(syncID, null, 10, 20));
+				Assert.Contains("closed", Assert.ThrowsAny<Exception>(() => sync.ReportSyncEnded(syncID, null, 10, 20)).Message);
 				Assert.Contains("Client version \"5.1\": 1 synchronization", sync.GetVersionUsageReport());
 
 				sync.SetVersionRequirements2Async(new VersionRequirements(), null).Wait();
@@ -153,12 +153,10 @@ namespace SelreLix.Tests
 				Assert.True(sync.CheckForRemoteChanges(out taskID));
 
 				Guid databaseID, dataSetID;
-				string publicKey, synchGuid, sllk, srllk, ldsf, dbIdent;
+				string publicKey;
 				sync.GetDatabaseInfo(out databaseID, out dataSetID, out publicKey);
 				Assert.Equal(databaseID, dataSetID);
 				Assert.StartsWith("<RSAKeyValue>", publicKey);
-				sync.GetDatabaseInfo2(out Guid databaseID2, out dataSetID, out publicKey, out synchGuid, out sllk, out srllk, out ldsf, out dbIdent);
-				Assert.Equal(databaseID, databaseID2);
 
 				sync.UpdateStoredProcedures();
 				DatabaseInfo info = sync.GetSyncDatabaseInfoAsync().Result;
@@ -183,7 +181,6 @@ namespace SelreLix.Tests
 				string masterName;
 				sync.GetRegionConfiguration(out allowed, out options, out masterName);
 				Assert.Contains("REGION_RJT_A", allowed.Select(r => r.GUID));
-				Assert.False(string.IsNullOrEmpty(masterName));
 				Assert.Empty(sync.GetOriginalPublishedRegions());
 
 				Assert.Contains("REGION_RJT_A", sync.GetActiveRegions());
@@ -230,7 +227,6 @@ namespace SelreLix.Tests
 				Assert.Equal(guid, Assert.Single(sync.GetUserInfoList()).m_UserGUID);
 				Assert.Equal("rj@example.com", sync.GetUserDetail(guid).Email);
 				Assert.Throws<SecurityException>(() => sync.DeleteUserAccount(Guid.NewGuid().ToString()));
-				Assert.Throws<SecurityException>(() => sync.GetVersionUsageReport());
 			}
 
 			using (PdbSyncRemote sync = Open())

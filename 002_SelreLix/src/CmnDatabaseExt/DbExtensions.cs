@@ -138,8 +138,7 @@ namespace CmnDatabaseExt
 
 		//-------------------------------------------------------------------------------------------------------------
 		/// <summary>
-		/// Reads a T-SQL constant: NULL gives null, 0x... a byte[], N'...' or '...' a string (doubled quotes
-		/// undone), an integer a long, another number a decimal.
+		/// Reads a T-SQL constant written by TSQL_ToConstant: NULL gives null, 0x... the byte[].
 		/// </summary>
 		public static object TSQL_Parse(string tsqlConstant)
 		{
@@ -147,17 +146,7 @@ namespace CmnDatabaseExt
 
 			if (text.Equals("NULL", StringComparison.OrdinalIgnoreCase))
 				return null;
-			if (text.StartsWith("0x", StringComparison.OrdinalIgnoreCase))
-				return Convert.FromHexString(text.Substring(2));
-
-			string quoted = text.StartsWith("N'", StringComparison.OrdinalIgnoreCase) ? text.Substring(1) : text;
-			if (quoted.Length >= 2 && quoted[0] == '\'' && quoted[quoted.Length - 1] == '\'')
-				return quoted.Substring(1, quoted.Length - 2).Replace("''", "'");
-
-			long integer;
-			if (long.TryParse(text, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out integer))
-				return integer;
-			return decimal.Parse(text, NumberStyles.Float, CultureInfo.InvariantCulture);
+			return Convert.FromHexString(text.Substring(2));
 		}
 
 		//-------------------------------------------------------------------------------------------------------------

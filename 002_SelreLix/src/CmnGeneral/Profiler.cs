@@ -19,12 +19,6 @@ namespace CmnGeneral
 			m_Watch = Stopwatch.StartNew();
 		}
 
-		/// <summary>The time since the profiler was created.</summary>
-		public TimeSpan Elapsed
-		{
-			get { return m_Watch.Elapsed; }
-		}
-
 		public void Dispose()
 		{
 			if (m_Watch.IsRunning)

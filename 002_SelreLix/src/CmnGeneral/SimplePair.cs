@@ -7,14 +7,5 @@ namespace CmnGeneral
 	{
 		public TA A { get; set; }
 		public TB B { get; set; }
-
-		public SimplePair()
-		{
-		}
-		public SimplePair(TA a, TB b)
-		{
-			A = a;
-			B = b;
-		}
 	}
 }

@@ -36,10 +36,6 @@ namespace CmnGeneral
 		public class RetryErrorInfo
 		{
 			public Exception Error { get; set; }
-			/// <summary>The try that failed, counting from 1.</summary>
-			public int Try { get; set; }
-			/// <summary>The wait before the next try; null when no try follows.</summary>
-			public TimeSpan? NextDelay { get; set; }
 		}
 
 		//=============================================================================================================
@@ -82,16 +78,13 @@ namespace CmnGeneral
 				}
 				catch (Exception ex)
 				{
-					bool bLastTry = nTry >= options.MaximumTries;
-					TimeSpan delay = GetRetryDelay(options, nTry);
-
 					if (options.ReportError != null)
-						options.ReportError(new RetryErrorInfo() { Error = ex, Try = nTry, NextDelay = bLastTry ? null : delay });
+						options.ReportError(new RetryErrorInfo() { Error = ex });
 
-					if (bLastTry)
+					if (nTry >= options.MaximumTries)
 						ExceptionDispatchInfo.Capture(ex).Throw();
 
-					Task.Delay(delay, cancel).GetAwaiter().GetResult();
+					Task.Delay(GetRetryDelay(options, nTry), cancel).GetAwaiter().GetResult();
 				}
 			}
 		}

@@ -12,7 +12,7 @@ namespace CmnWebAppExt
 {
 	//=================================================================================================
 	/// <summary>
-	/// What a task body gets: its row's ID, type and settings, the token that CancelTask cancels,
+	/// What a task body gets: its row's ID and settings, the token that CancelTask cancels,
 	/// and SetUserStatus to report progress (stored as the row's UserStatus XML).
 	/// </summary>
 	//=================================================================================================
@@ -20,8 +20,6 @@ namespace CmnWebAppExt
 	{
 		public TaskEngine Engine { get; internal set; }
 		public long TaskID { get; internal set; }
-		public string TaskType { get; internal set; }
-		public string UserGUID { get; internal set; }
 		public string UserSettings { get; internal set; }
 		public CancellationToken CancelToken { get; internal set; }
 
@@ -36,9 +34,9 @@ namespace CmnWebAppExt
 	/// Background tasks kept in the database table _WebApp_BackgroundTask and run on thread-pool
 	/// threads of this process.
 	///
-	/// A task is queued as a row (QUEUED) with a task type and settings. Its body is either a body
+	/// A task is queued as a row (QUEUED) with a task type and settings. Its body is the body
 	/// registered for the type (RegisterTaskType; such rows can be started by any engine on the
-	/// database, also after a restart) or a delegate passed to QueueTask (run only by this engine).
+	/// database, also after a restart).
 	/// Kick() makes the engine look for queued rows it has a body for, mark each RUNNING and run it;
 	/// the row ends COMPLETED, or ERROR with the exception's message and text. QueueTask kicks
 	/// itself. CancelTask cancels the body's CancelToken (or a still-queued row directly).
@@ -52,7 +50,6 @@ namespace CmnWebAppExt
 
 		private readonly object m_Lock = new object();
 		private readonly Dictionary<string, Func<TaskContext, Task>> m_TaskTypes = new Dictionary<string, Func<TaskContext, Task>>();
-		private readonly Dictionary<long, Func<TaskContext, Task>> m_QueuedBodies = new Dictionary<long, Func<TaskContext, Task>>();
 		private readonly Dictionary<long, CancellationTokenSource> m_Running = new Dictionary<long, CancellationTokenSource>();
 		private readonly HashSet<long> m_CancelledQueued = new HashSet<long>();
 		private bool m_bPumping;
@@ -77,15 +74,6 @@ namespace CmnWebAppExt
 		/// <summary>Queues a task of a registered type and returns its ID.</summary>
 		public long QueueTask(string taskType, string userSettings, string userGUID)
 		{
-			return QueueTask(taskType, userSettings, userGUID, null);
-		}
-
-		/// <summary>
-		/// Queues a task and returns its ID. With a body, this engine runs that delegate (taskType
-		/// then only names the task); without one, the body registered for taskType.
-		/// </summary>
-		public long QueueTask(string taskType, string userSettings, string userGUID, Func<TaskContext, Task> body)
-		{
 			long taskID;
 			DateTime now = DateTime.UtcNow;
 
@@ -102,14 +90,6 @@ SELECT CAST(SCOPE_IDENTITY() AS BIGINT);",
 					DbExtensions.MakeSqlParameter("@now", now)
 					).Single();
 				sp.Commit();
-			}
-
-			if (body != null)
-			{
-				lock (m_Lock)
-				{
-					m_QueuedBodies[taskID] = body;
-				}
 			}
 
 			Kick();
@@ -181,7 +161,6 @@ SELECT CAST(SCOPE_IDENTITY() AS BIGINT);",
 					cts.Cancel();
 				else
 					m_CancelledQueued.Add(taskID);	// a claim between here and the UPDATE below starts it cancelled
-				m_QueuedBodies.Remove(taskID);
 			}
 
 			using (SqlProcessor sp = new SqlProcessor(ConnectionString, true, CommandTimeout, IsolationLevel.ReadCommitted))
@@ -256,8 +235,7 @@ WHERE TaskID = @taskID AND Status = @queued;",
 						Func<TaskContext, Task> body;
 						lock (m_Lock)
 						{
-							if (!m_QueuedBodies.TryGetValue(task.TaskID, out body))
-								m_TaskTypes.TryGetValue(task.TaskType, out body);
+							m_TaskTypes.TryGetValue(task.TaskType, out body);
 						}
 
 						if (body != null && ClaimTask(task.TaskID))
@@ -308,7 +286,6 @@ WHERE TaskID = @taskID AND Status = @queued;",
 			CancellationTokenSource cts = new CancellationTokenSource();
 			lock (m_Lock)
 			{
-				m_QueuedBodies.Remove(task.TaskID);
 				m_Running[task.TaskID] = cts;
 				if (m_CancelledQueued.Remove(task.TaskID))
 					cts.Cancel();
@@ -318,8 +295,6 @@ WHERE TaskID = @taskID AND Status = @queued;",
 			{
 				Engine = this,
 				TaskID = task.TaskID,
-				TaskType = task.TaskType,
-				UserGUID = task.UserGUID,
 				UserSettings = task.UserSettings,
 				CancelToken = cts.Token,
 			};

@@ -48,7 +48,6 @@ namespace CmnWebAppExt
 		public STATUS Status
 		{
 			get { return (STATUS)StatusValue; }
-			set { StatusValue = (int)value; }
 		}
 
 		/// <summary>

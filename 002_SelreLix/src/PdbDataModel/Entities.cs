@@ -133,14 +133,6 @@ namespace PdbDataModel.Entities
 		public string Value { get; set; }
 	}
 
-	[Table("PdbConfig_Local")]
-	public class PdbConfigLocal
-	{
-		[Key, DatabaseGenerated(DatabaseGeneratedOption.None)]
-		public string Name { get; set; }
-		public string Value { get; set; }
-	}
-
 	[Table("PdbRegion")]
 	public class PdbRegion
 	{

@@ -13,7 +13,6 @@ using CmnDatabaseExt;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using PdbDataModel.Entities;
-using PdbDataModel.Entities.Schema177;
 using PdbLoginCommon;
 
 namespace PdbDataModel
@@ -135,8 +134,6 @@ namespace PdbDataModel
 		public DbSet<PdbRegion> PdbRegions { get; set; }
 		public DbSet<PdbSynchTrack> PdbSynchTracks { get; set; }
 		public DbSet<PdbConfigGlobal> PdbConfigGlobals { get; set; }
-		public DbSet<PdbJob> PdbJobs { get; set; }
-		public DbSet<PdbJobEquipment> PdbJobEquipments { get; set; }
 
 		//-- Transaction ----------------------------------------------------------------------------------
 
@@ -425,11 +422,6 @@ END;", table);
 		public void AddChangeDescription(string description)
 		{
 			m_ChangeDescription = description;
-		}
-
-		public bool IsTrackingChanges
-		{
-			get { return m_bTrackChanges; }
 		}
 
 		public override int SaveChanges()

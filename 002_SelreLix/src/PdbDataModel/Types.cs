@@ -137,13 +137,11 @@ namespace PdbDataModel
 	public class TaskProgress
 	{
 		private readonly List<string> m_Messages = new List<string>();
-		private readonly List<TaskProgress> m_SubTasks = new List<TaskProgress>();
 
 		public string Title { get; set; }
 		public long TotalOperations { get; set; }
 		public long CompletedOperations { get; set; }
 		public TaskProgress Parent { get; private set; }
-		public IEnumerable<TaskProgress> SubTasks { get { return m_SubTasks; } }
 		public IEnumerable<string> Messages { get { return m_Messages; } }
 
 		public TaskProgress(string title, long totalOperations, TaskProgress parent = null)
@@ -155,9 +153,7 @@ namespace PdbDataModel
 
 		public TaskProgress CreateSubTask(string title, long totalOperations)
 		{
-			TaskProgress sub = new TaskProgress(title, totalOperations, this);
-			m_SubTasks.Add(sub);
-			return sub;
+			return new TaskProgress(title, totalOperations, this);
 		}
 
 		public void AddMessage(string message)

@@ -167,9 +167,6 @@ namespace SelreLix
 		//------------------------------------------------------------------------------------------------
 		private void ShowTaskProgress(TaskProgress progress)
 		{
-			if (progress == null)
-				return;
-
 			m_Status_Label.Text = progress.Title;
 			if (progress.TotalOperations > 0)
 				SetProgress(progress.CompletedOperations, progress.TotalOperations);

@@ -1,5 +1,5 @@
 // Part of a stand-in for Microsoft SQL Server used for tests and local runs (not the real product):
-// DDL (tables, table types, indexes, triggers, procedures, views) and the sys / INFORMATION_SCHEMA views.
+// DDL (tables, table types, indexes, triggers, procedures, views) and the sys.indexes view.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -595,8 +595,9 @@ END");
 
 		// ------------------------------------------------------------ sys views
 
-		/// <summary>The sys and INFORMATION_SCHEMA views: SQLite views in the main schema (named
-		/// _tsql_sys_...), made once per engine (create = true) and described to each session.</summary>
+		/// <summary>The sys views the project reads (sys.indexes, joined to dm_db_index_physical_stats
+		/// by SqlProcessor.IndexCleanup): SQLite views in the main schema (named _tsql_sys_...), made
+		/// once per engine (create = true) and described to each session.</summary>
 		internal static Dictionary<string, TableInfo> SystemViews(SqliteConnection conn, bool create)
 		{
 			var views = new Dictionary<string, TableInfo>(StringComparer.OrdinalIgnoreCase);
@@ -614,47 +615,12 @@ END");
 				views[fullName.ToLowerInvariant()] = ti;
 			};
 			string o = $"\"{Catalog.MetaObjects}\"";
-			string idt = $"\"{Catalog.MetaIdentity}\"";
 			var nv = new TType("nvarchar", 128);
 			var v60 = new TType("nvarchar", 60);
-			var t2 = new TType("nvarchar", 2);
-			var sint = new TType("smallint");
 			var tiny = new TType("tinyint");
-			string typeDesc = "CASE o.\"type\" WHEN 'U' THEN 'USER_TABLE' WHEN 'V' THEN 'VIEW' WHEN 'P' THEN 'SQL_STORED_PROCEDURE' WHEN 'TR' THEN 'SQL_TRIGGER' WHEN 'PK' THEN 'PRIMARY_KEY_CONSTRAINT' WHEN 'UQ' THEN 'UNIQUE_CONSTRAINT' WHEN 'F' THEN 'FOREIGN_KEY_CONSTRAINT' WHEN 'C' THEN 'CHECK_CONSTRAINT' WHEN 'D' THEN 'DEFAULT_CONSTRAINT' WHEN 'FN' THEN 'SQL_SCALAR_FUNCTION' WHEN 'TT' THEN 'TYPE_TABLE' ELSE o.\"type\" END";
 			string parentId = $"ifnull((SELECT p.\"object_id\" FROM {o} p WHERE p.\"name\" = o.\"parent\" AND p.\"type\" IN ('U', 'V')), 0)";
-			string objCols = $"o.\"object_id\" AS \"object_id\", o.\"name\" AS \"name\", 1 AS \"schema_id\", {parentId} AS \"parent_object_id\", o.\"type\" AS \"type\", {typeDesc} AS \"type_desc\", o.\"create_date\" AS \"create_date\", o.\"create_date\" AS \"modify_date\", 0 AS \"is_ms_shipped\"";
-			var objTypes = new[] { ("object_id", TType.Int), ("name", nv), ("schema_id", TType.Int), ("parent_object_id", TType.Int), ("type", t2), ("type_desc", v60), ("create_date", TType.DateTime), ("modify_date", TType.DateTime), ("is_ms_shipped", TType.Bit) };
-			string dataType = $"lower(CASE WHEN i.\"col\" IS NOT NULL THEN i.\"sqltype\" WHEN instr(p.\"type\", '(') > 0 THEN substr(p.\"type\", 1, instr(p.\"type\", '(') - 1) ELSE p.\"type\" END)";
-			string maxLen = "CASE WHEN instr(lower(p.\"type\"), '(max)') > 0 THEN -1 WHEN instr(p.\"type\", '(') > 0 AND (lower(p.\"type\") LIKE '%char%' OR lower(p.\"type\") LIKE '%binary%') THEN CAST(substr(p.\"type\", instr(p.\"type\", '(') + 1) AS INTEGER) ELSE NULL END";
-			string colJoin = $"FROM {o} o JOIN pragma_table_info(o.\"name\") p LEFT JOIN {idt} i ON i.\"tbl\" = o.\"name\" AND i.\"col\" = p.\"name\" WHERE o.\"type\" IN ('U', 'V')";
-			AddSystemView("sys.objects", $"SELECT {objCols} FROM {o} o WHERE o.\"type\" NOT IN ('TT', 'IX')", objTypes);
-			AddSystemView("sys.tables", $"SELECT {objCols} FROM {o} o WHERE o.\"type\" = 'U'", objTypes);
-			AddSystemView("sys.views", $"SELECT {objCols} FROM {o} o WHERE o.\"type\" = 'V'", objTypes);
-			AddSystemView("sys.procedures", $"SELECT {objCols} FROM {o} o WHERE o.\"type\" = 'P'", objTypes);
-			AddSystemView("sys.foreign_keys", $"SELECT {objCols} FROM {o} o WHERE o.\"type\" = 'F'", objTypes);
-			AddSystemView("sys.default_constraints", $"SELECT {objCols} FROM {o} o WHERE o.\"type\" = 'D'", objTypes);
-			AddSystemView("sys.check_constraints", $"SELECT {objCols} FROM {o} o WHERE o.\"type\" = 'C'", objTypes);
-			AddSystemView("sys.key_constraints", $"SELECT {objCols} FROM {o} o WHERE o.\"type\" IN ('PK', 'UQ')", objTypes);
-			AddSystemView("sys.triggers", $"SELECT o.\"object_id\" AS \"object_id\", o.\"name\" AS \"name\", {parentId} AS \"parent_id\", 1 AS \"parent_class\", 'TR' AS \"type\", 'SQL_TRIGGER' AS \"type_desc\", CASE WHEN o.\"enabled\" = 0 THEN 1 ELSE 0 END AS \"is_disabled\", CASE WHEN upper(o.\"definition\") LIKE '%INSTEAD OF%' THEN 1 ELSE 0 END AS \"is_instead_of_trigger\", o.\"create_date\" AS \"create_date\", o.\"create_date\" AS \"modify_date\" FROM {o} o WHERE o.\"type\" = 'TR'",
-				new[] { ("object_id", TType.Int), ("name", nv), ("parent_id", TType.Int), ("parent_class", tiny), ("type", t2), ("type_desc", v60), ("is_disabled", TType.Bit), ("is_instead_of_trigger", TType.Bit), ("create_date", TType.DateTime), ("modify_date", TType.DateTime) });
-			AddSystemView("sys.table_types", $"SELECT o.\"name\" AS \"name\", o.\"object_id\" AS \"user_type_id\", o.\"object_id\" AS \"type_table_object_id\", 1 AS \"schema_id\", 1 AS \"is_table_type\", 1 AS \"is_user_defined\" FROM {o} o WHERE o.\"type\" = 'TT'",
-				new[] { ("name", nv), ("user_type_id", TType.Int), ("type_table_object_id", TType.Int), ("schema_id", TType.Int), ("is_table_type", TType.Bit), ("is_user_defined", TType.Bit) });
-			AddSystemView("sys.types", $"SELECT o.\"name\" AS \"name\", o.\"object_id\" AS \"user_type_id\", 243 AS \"system_type_id\", 1 AS \"schema_id\", 1 AS \"is_table_type\", 1 AS \"is_user_defined\" FROM {o} o WHERE o.\"type\" = 'TT'",
-				new[] { ("name", nv), ("user_type_id", TType.Int), ("system_type_id", tiny), ("schema_id", TType.Int), ("is_table_type", TType.Bit), ("is_user_defined", TType.Bit) });
 			AddSystemView("sys.indexes", $"SELECT {parentId} AS \"object_id\", o.\"name\" AS \"name\", o.\"object_id\" AS \"index_id\", 2 AS \"type\", 'NONCLUSTERED' AS \"type_desc\", CASE WHEN o.\"type\" IN ('PK', 'UQ') OR o.\"definition\" = 'unique' THEN 1 ELSE 0 END AS \"is_unique\", CASE WHEN o.\"type\" = 'PK' THEN 1 ELSE 0 END AS \"is_primary_key\", 0 AS \"is_disabled\" FROM {o} o WHERE o.\"type\" IN ('IX', 'PK', 'UQ')",
 				new[] { ("object_id", TType.Int), ("name", nv), ("index_id", TType.Int), ("type", tiny), ("type_desc", v60), ("is_unique", TType.Bit), ("is_primary_key", TType.Bit), ("is_disabled", TType.Bit) });
-			AddSystemView("sys.schemas", "SELECT 'dbo' AS \"name\", 1 AS \"schema_id\", 1 AS \"principal_id\" UNION ALL SELECT 'INFORMATION_SCHEMA', 3, 3 UNION ALL SELECT 'sys', 4, 4",
-				new[] { ("name", nv), ("schema_id", TType.Int), ("principal_id", TType.Int) });
-			AddSystemView("sys.databases", "SELECT 'master' AS \"name\", 1 AS \"database_id\", 0 AS \"state\", 'ONLINE' AS \"state_desc\", 160 AS \"compatibility_level\", 'SQL_Latin1_General_CP1_CI_AS' AS \"collation_name\", 0 AS \"is_read_only\" UNION ALL SELECT 'tempdb', 2, 0, 'ONLINE', 160, 'SQL_Latin1_General_CP1_CI_AS', 0 UNION ALL SELECT 'model', 3, 0, 'ONLINE', 160, 'SQL_Latin1_General_CP1_CI_AS', 0 UNION ALL SELECT 'msdb', 4, 0, 'ONLINE', 160, 'SQL_Latin1_General_CP1_CI_AS', 0 UNION ALL SELECT db_name(), 5, 0, 'ONLINE', 160, 'SQL_Latin1_General_CP1_CI_AS', 0 WHERE lower(db_name()) NOT IN ('master', 'tempdb', 'model', 'msdb')",
-				new[] { ("name", nv), ("database_id", TType.Int), ("state", tiny), ("state_desc", v60), ("compatibility_level", tiny), ("collation_name", nv), ("is_read_only", TType.Bit) });
-			AddSystemView("sys.columns", $"SELECT o.\"object_id\" AS \"object_id\", p.\"name\" AS \"name\", p.\"cid\" + 1 AS \"column_id\", CASE WHEN p.\"notnull\" = 0 AND i.\"col\" IS NULL AND p.\"pk\" = 0 THEN 1 ELSE 0 END AS \"is_nullable\", CASE WHEN i.\"col\" IS NOT NULL THEN 1 ELSE 0 END AS \"is_identity\", 0 AS \"is_computed\", CASE WHEN ({maxLen}) IS NULL THEN 8 WHEN ({maxLen}) < 0 THEN -1 WHEN lower(p.\"type\") LIKE 'n%' THEN 2 * ({maxLen}) ELSE ({maxLen}) END AS \"max_length\", {dataType} AS \"type_name\" {colJoin}",
-				new[] { ("object_id", TType.Int), ("name", nv), ("column_id", TType.Int), ("is_nullable", TType.Bit), ("is_identity", TType.Bit), ("is_computed", TType.Bit), ("max_length", sint), ("type_name", nv) });
-			AddSystemView("INFORMATION_SCHEMA.TABLES", $"SELECT db_name() AS \"TABLE_CATALOG\", 'dbo' AS \"TABLE_SCHEMA\", o.\"name\" AS \"TABLE_NAME\", CASE o.\"type\" WHEN 'V' THEN 'VIEW' ELSE 'BASE TABLE' END AS \"TABLE_TYPE\" FROM {o} o WHERE o.\"type\" IN ('U', 'V')",
-				new[] { ("TABLE_CATALOG", nv), ("TABLE_SCHEMA", nv), ("TABLE_NAME", nv), ("TABLE_TYPE", new TType("varchar", 10)) });
-			AddSystemView("INFORMATION_SCHEMA.COLUMNS", $"SELECT db_name() AS \"TABLE_CATALOG\", 'dbo' AS \"TABLE_SCHEMA\", o.\"name\" AS \"TABLE_NAME\", p.\"name\" AS \"COLUMN_NAME\", p.\"cid\" + 1 AS \"ORDINAL_POSITION\", p.\"dflt_value\" AS \"COLUMN_DEFAULT\", CASE WHEN p.\"notnull\" = 0 AND i.\"col\" IS NULL AND p.\"pk\" = 0 THEN 'YES' ELSE 'NO' END AS \"IS_NULLABLE\", {dataType} AS \"DATA_TYPE\", {maxLen} AS \"CHARACTER_MAXIMUM_LENGTH\" {colJoin}",
-				new[] { ("TABLE_CATALOG", nv), ("TABLE_SCHEMA", nv), ("TABLE_NAME", nv), ("COLUMN_NAME", nv), ("ORDINAL_POSITION", TType.Int), ("COLUMN_DEFAULT", new TType("nvarchar", 4000)), ("IS_NULLABLE", new TType("varchar", 3)), ("DATA_TYPE", nv), ("CHARACTER_MAXIMUM_LENGTH", TType.Int) });
-			AddSystemView("INFORMATION_SCHEMA.ROUTINES", $"SELECT db_name() AS \"ROUTINE_CATALOG\", 'dbo' AS \"ROUTINE_SCHEMA\", o.\"name\" AS \"ROUTINE_NAME\", CASE o.\"type\" WHEN 'P' THEN 'PROCEDURE' ELSE 'FUNCTION' END AS \"ROUTINE_TYPE\", o.\"definition\" AS \"ROUTINE_DEFINITION\" FROM {o} o WHERE o.\"type\" IN ('P', 'FN')",
-				new[] { ("ROUTINE_CATALOG", nv), ("ROUTINE_SCHEMA", nv), ("ROUTINE_NAME", nv), ("ROUTINE_TYPE", new TType("nvarchar", 20)), ("ROUTINE_DEFINITION", TType.NVarCharMax) });
 			return views;
 		}
 	}

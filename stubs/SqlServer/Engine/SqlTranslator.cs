@@ -354,7 +354,7 @@ namespace SqlServerStandIn
 		{
 			string baseName = name.BaseIdentifier.Value;
 			string schema = name.SchemaIdentifier?.Value;
-			if (schema != null && (schema.Equals("sys", StringComparison.OrdinalIgnoreCase) || schema.Equals("INFORMATION_SCHEMA", StringComparison.OrdinalIgnoreCase)))
+			if (schema != null && schema.Equals("sys", StringComparison.OrdinalIgnoreCase))
 			{
 				var sv = m_Ctx.FindSystemView(schema, baseName);
 				if (sv == null)

@@ -97,21 +97,20 @@ namespace SelreLix.WebApp
 		//=============================================================================================
 		public sealed class TaskRun : IProgressManager, IProgress<TaskProgress>
 		{
-			public TaskContext Context { get; private set; }
+			private TaskContext m_Context;
 
 			internal TaskRun(TaskContext context)
 			{
-				Context = context;
+				m_Context = context;
 			}
 
-			public long TaskID { get { return Context.TaskID; } }
-			public SqlConnectionString ConnectionString { get { return Context.Engine.ConnectionString; } }
-			public CancellationToken CancelToken { get { return Context.CancelToken; } }
+			public SqlConnectionString ConnectionString { get { return m_Context.Engine.ConnectionString; } }
+			public CancellationToken CancelToken { get { return m_Context.CancelToken; } }
 			public IProgress<TaskProgress> Marshaller { get { return this; } }
 
 			public T GetSettings<T>() where T : BaseSettings
 			{
-				return JsonConvert.DeserializeObject<T>(Context.UserSettings);
+				return JsonConvert.DeserializeObject<T>(m_Context.UserSettings);
 			}
 
 			/// <summary>Stores the progress; a sub-task reports under its parent's title.</summary>
@@ -128,7 +127,7 @@ namespace SelreLix.WebApp
 
 			public void Report(OperationProgress progress)
 			{
-				Context.SetUserStatus(progress.ToXElement("Progress"));
+				m_Context.SetUserStatus(progress.ToXElement("Progress"));
 			}
 		}
 
