@@ -500,25 +500,7 @@ namespace SqlServerStandIn
 				}
 				return statement;
 			}
-			if (call.ProcId != 0)
-				throw new SqlErrorException(2812, "System procedure id " + call.ProcId + " is not supported by the SQL Server stand-in.");
-			// a plain procedure call: EXEC name @a = @a, @b = @b OUTPUT
-			StringBuilder sql = new StringBuilder("EXEC ").Append(name);
-			for (int i = 0; i < call.Parameters.Count; i++)
-			{
-				RpcParameter p = call.Parameters[i];
-				if (string.IsNullOrEmpty(p.Name))
-					p.Name = "@p" + i;
-				BatchParameter bp = ToBatchParameter(p, null);
-				parameters.Add(bp);
-				sql.Append(i == 0 ? " " : ", ").Append(p.Name).Append(" = ").Append(p.Name);
-				if (bp.IsOutput)
-				{
-					sql.Append(" OUTPUT");
-					outputs.Add((i, p, bp));
-				}
-			}
-			return sql.ToString();
+			throw new SqlErrorException(2812, "Only sp_executesql calls are supported by the SQL Server stand-in (" + (call.ProcId != 0 ? "procedure id " + call.ProcId : name) + ").");
 		}
 
 		private static BatchParameter ToBatchParameter(RpcParameter p, string declaredType)
@@ -654,12 +636,8 @@ namespace SqlServerStandIn
 					{
 						string name = r.AtEnd ? "" : r.ReadBVarChar();
 						byte flags = r.AtEnd ? (byte)0 : r.ReadByte();
-						if (request == 8 && !string.IsNullOrEmpty(name))
-						{
-							// rollback to a savepoint: the transaction stays open
-							m_Session.Execute("ROLLBACK TRANSACTION " + QuoteName(name), new List<BatchParameter>(), new ResponseSink(new TdsBuffer(), TokenDoneInProc));
-							break;
-						}
+						if (!string.IsNullOrEmpty(name))
+							throw new SqlErrorException(50000, "savepoints are not supported by the SQL Server stand-in");
 						if (request == 7)
 							m_Session.CommitTransaction();
 						else
@@ -673,12 +651,6 @@ namespace SqlServerStandIn
 							m_Session.BeginTransaction(ToIsolationLevel(level));
 							WriteBeginTransaction(o);
 						}
-						break;
-					}
-					case 9: // TM_SAVE_XACT
-					{
-						string name = r.ReadBVarChar();
-						m_Session.Execute("SAVE TRANSACTION " + QuoteName(name), new List<BatchParameter>(), new ResponseSink(new TdsBuffer(), TokenDoneInProc));
 						break;
 					}
 					default:
@@ -711,7 +683,6 @@ namespace SqlServerStandIn
 			}
 		}
 
-		private static string QuoteName(string name) => "[" + name.Replace("]", "]]") + "]";
 
 		// ---------------------------------------------------------------- tokens
 

@@ -25,9 +25,7 @@ namespace SqlServerStandIn
 		public string SqlName;
 		public List<ColumnInfo> Columns = new List<ColumnInfo>();
 		public string IdentityColumn;
-		public bool IdentityIsRowid;
 		public long ObjectId;
-		public bool IsView;
 
 		public ColumnInfo Find(string name) => Columns.FirstOrDefault(c => string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase));
 	}
@@ -36,7 +34,7 @@ namespace SqlServerStandIn
 	{
 		public long ObjectId;
 		public string Name;
-		public string Type;			// U, V, TT, TR, P, PK, UQ, F, D, C, IX
+		public string Type;			// U, TT, TR, PK, F, D, IX
 		public string Parent;
 		public string Definition;
 		public bool Enabled = true;
@@ -115,17 +113,17 @@ CREATE TABLE IF NOT EXISTS ""{MetaIdentity}"" (""tbl"" TEXT COLLATE NOCASE PRIMA
 					}
 				}
 			}
-			var names = new List<(string, bool)>();
+			var names = new List<string>();
 			using (var cmd = conn.CreateCommand())
 			{
-				cmd.CommandText = "SELECT \"name\", \"type\" FROM main.sqlite_master WHERE \"type\" IN ('table', 'view')";
+				cmd.CommandText = "SELECT \"name\" FROM main.sqlite_master WHERE \"type\" = 'table'";
 				using (var r = cmd.ExecuteReader())
 				{
 					while (r.Read())
 					{
 						string n = r.GetString(0);
 						if (!IsInternalName(n))
-							names.Add((n, r.GetString(1) == "view"));
+							names.Add(n);
 					}
 				}
 			}
@@ -139,10 +137,9 @@ CREATE TABLE IF NOT EXISTS ""{MetaIdentity}"" (""tbl"" TEXT COLLATE NOCASE PRIMA
 						idents[r.GetString(0)] = (r.GetString(1), r.GetString(2), r.GetInt64(3) != 0);
 				}
 			}
-			foreach (var (name, isView) in names)
+			foreach (var name in names)
 			{
 				var ti = ReadTable(conn, "main", name);
-				ti.IsView = isView;
 				(string col, string type, bool rowid) id;
 				if (idents.TryGetValue(name, out id))
 				{
@@ -153,10 +150,9 @@ CREATE TABLE IF NOT EXISTS ""{MetaIdentity}"" (""tbl"" TEXT COLLATE NOCASE PRIMA
 						c.Nullable = false;
 						c.Type = TType.Parse(id.type);
 						ti.IdentityColumn = c.Name;
-						ti.IdentityIsRowid = id.rowid;
 					}
 				}
-				var obj = cat.Objects.FirstOrDefault(o => (o.Type == "U" || o.Type == "V") && string.Equals(o.Name, name, StringComparison.OrdinalIgnoreCase));
+				var obj = cat.Objects.FirstOrDefault(o => o.Type == "U" && string.Equals(o.Name, name, StringComparison.OrdinalIgnoreCase));
 				ti.ObjectId = obj?.ObjectId ?? (1000000 + (Math.Abs((long)StringComparer.OrdinalIgnoreCase.GetHashCode(name)) % 100000000));
 				cat.Tables[name] = ti;
 			}
@@ -217,23 +213,15 @@ CREATE TABLE IF NOT EXISTS ""{MetaIdentity}"" (""tbl"" TEXT COLLATE NOCASE PRIMA
 			Objects.FirstOrDefault(o => string.Equals(o.Name, name, StringComparison.OrdinalIgnoreCase) && (type == null || o.Type == type));
 
 		/// <summary>OBJECT_ID for a name like "dbo.T", "[dbo].[T]" or "T".</summary>
-		public long? ObjectId(string fullName, string type)
+		public long? ObjectId(string fullName)
 		{
 			if (fullName == null)
 				return null;
 			string name = LastPart(fullName);
-			if (type != null)
-				type = type.Trim().ToUpperInvariant();
-			var o = Objects.FirstOrDefault(x => string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase) && (type == null || x.Type == type));
+			var o = Objects.FirstOrDefault(x => string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase));
 			if (o != null)
 				return o.ObjectId;
-			if (type == null || type == "U" || type == "V")
-			{
-				var t = FindTable(name);
-				if (t != null && (type == null || (type == "V") == t.IsView))
-					return t.ObjectId;
-			}
-			return null;
+			return FindTable(name)?.ObjectId;
 		}
 
 		public static string LastPart(string fullName)

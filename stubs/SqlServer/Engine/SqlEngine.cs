@@ -105,18 +105,13 @@ namespace SqlServerStandIn
 		}
 	}
 
-	/// <summary>Variables and pseudo tables of one running batch, trigger or procedure.</summary>
+	/// <summary>Variables and pseudo tables of one running batch or trigger.</summary>
 	internal sealed class Frame
 	{
 		public readonly Dictionary<string, Variable> Vars = new Dictionary<string, Variable>(StringComparer.OrdinalIgnoreCase);
 		public readonly Dictionary<string, TableInfo> Pseudo = new Dictionary<string, TableInfo>(StringComparer.OrdinalIgnoreCase);
-		public HashSet<string> ActiveTriggers = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+		/// <summary>Tables whose INSTEAD OF trigger is running: a DELETE on them inside it deletes.</summary>
 		public HashSet<string> InsteadOfTables = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-		public HashSet<string> UpdatedColumns;
 		public readonly List<string> TempTables = new List<string>();
 	}
-
-	sealed class ReturnSignal : Exception { public object Value; }
-	sealed class BreakSignal : Exception { }
-	sealed class ContinueSignal : Exception { }
 }

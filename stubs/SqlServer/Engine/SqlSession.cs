@@ -24,15 +24,10 @@ namespace SqlServerStandIn
 		int m_TranCount;
 		long m_RowCount;
 		object m_ScopeIdentity;
-		object m_Identity;
-		int m_LastError;
-		SqlErrorException m_CatchError;
 		SqlErrorException m_FunctionError;
 		Frame m_Frame;
 		IBatchSink m_Sink;
 		int m_TempCounter;
-		int m_Depth;
-		readonly Dictionary<string, TableInfo> m_TempTables = new Dictionary<string, TableInfo>(StringComparer.OrdinalIgnoreCase);
 		readonly Dictionary<string, TableInfo> m_SystemViews;
 		bool m_Disposed;
 
@@ -69,14 +64,8 @@ namespace SqlServerStandIn
 					foreach (var p in parameters)
 						DefineParameter(frame, p);
 				}
-				try
-				{
-					foreach (var batch in script.Batches)
-						ExecList(batch.Statements, frame);
-				}
-				catch (ReturnSignal)
-				{
-				}
+				foreach (var batch in script.Batches)
+					ExecList(batch.Statements, frame);
 				if (parameters != null)
 				{
 					foreach (var p in parameters)
@@ -89,9 +78,8 @@ namespace SqlServerStandIn
 					}
 				}
 			}
-			catch (SqlErrorException ex)
+			catch (SqlErrorException)
 			{
-				m_LastError = ex.Number;
 				if (m_XactAbort && m_TranCount > 0)
 					RollbackAll();
 				SyncTransactionState();
@@ -138,11 +126,6 @@ namespace SqlServerStandIn
 			m_Isolation = IsolationLevel.ReadCommitted;
 			m_RowCount = 0;
 			m_ScopeIdentity = null;
-			m_Identity = null;
-			m_LastError = 0;
-			foreach (var t in m_TempTables.Values.ToList())
-				TryExec("DROP TABLE IF EXISTS " + t.SqlName);
-			m_TempTables.Clear();
 		}
 
 		public void Dispose()
@@ -257,12 +240,6 @@ namespace SqlServerStandIn
 			return m_Frame != null && m_Frame.Vars.TryGetValue(NormalizeVarName(name), out v) ? v : null;
 		}
 
-		public TableInfo FindTempTable(string name)
-		{
-			TableInfo t;
-			return m_TempTables.TryGetValue(name, out t) ? t : null;
-		}
-
 		public TableInfo FindPseudoTable(string name)
 		{
 			TableInfo t;
@@ -277,62 +254,13 @@ namespace SqlServerStandIn
 
 		public object GlobalValue(string name, out TType type)
 		{
-			string n = name.ToLowerInvariant();
-			if (n.StartsWith("ident_current:"))
-			{
-				type = TType.Decimal38;
-				return IdentCurrent(name.Substring("ident_current:".Length));
-			}
-			if (n.StartsWith("update:"))
-			{
-				type = TType.Bit;
-				return m_Frame?.UpdatedColumns != null && m_Frame.UpdatedColumns.Contains(name.Substring("update:".Length));
-			}
-			switch (n)
+			switch (name.ToLowerInvariant())
 			{
 				case "@@rowcount": type = TType.Int; return (int)m_RowCount;
 				case "@@version": type = new TType("nvarchar", 300); return m_Engine.Version;
-				case "@@identity": type = TType.Decimal38; return m_Identity;
 				case "scope_identity": type = TType.Decimal38; return m_ScopeIdentity;
-				case "@@trancount": type = TType.Int; return m_TranCount;
-				case "@@spid": type = new TType("smallint"); return (short)m_Spid;
-				case "@@error": type = TType.Int; return m_LastError;
-				case "@@servername": type = new TType("nvarchar", 128); return Environment.MachineName;
-				case "@@servicename": type = new TType("nvarchar", 128); return "MSSQLSERVER";
-				case "@@language": type = new TType("nvarchar", 128); return "us_english";
-				case "@@datefirst": type = new TType("tinyint"); return (byte)7;
-				case "@@max_precision": type = new TType("tinyint"); return (byte)38;
-				case "@@lock_timeout": type = TType.Int; return -1;
-				case "@@nestlevel": type = TType.Int; return m_Depth;
-				case "@@fetch_status": type = TType.Int; return -1;
-				case "@@procid": type = TType.Int; return 0;
-				case "@@options": type = TType.Int; return m_NoCount ? 5496 : 4984;
-				case "@@textsize": type = TType.Int; return int.MaxValue;
-				case "@@microsoftversion": type = TType.Int; return 0x10000000 | 1000;
-				case "error_message": type = new TType("nvarchar", 4000); return m_CatchError?.Message;
-				case "error_number": type = TType.Int; return m_CatchError?.Number;
-				case "error_severity": type = TType.Int; return m_CatchError == null ? (object)null : (int)m_CatchError.Severity;
-				case "error_state": type = TType.Int; return m_CatchError == null ? (object)null : 1;
-				case "error_line": type = TType.Int; return m_CatchError == null ? (object)null : 1;
-				case "error_procedure": type = new TType("nvarchar", 128); return null;
-				case "xact_state": type = new TType("smallint"); return (short)(m_TranCount > 0 ? 1 : 0);
-				case "suser_sname": case "suser_name": case "original_login": type = new TType("nvarchar", 128); return "sa";
-				case "user_name": type = new TType("nvarchar", 128); return "dbo";
-				case "host_name": type = new TType("nvarchar", 128); return Environment.MachineName;
-				case "app_name": type = new TType("nvarchar", 128); return "";
 				default: throw new SqlErrorException(137, $"Must declare the scalar variable \"{name}\".");
 			}
-		}
-
-		object IdentCurrent(string table)
-		{
-			var t = m_Catalog.FindTable(Catalog.LastPart(table));
-			if (t == null || t.IdentityColumn == null)
-				return null;
-			object v = t.IdentityIsRowid
-				? Scalar("SELECT \"seq\" FROM sqlite_sequence WHERE \"name\" = @n", ("@n", t.Name))
-				: Scalar($"SELECT \"last\" FROM \"{Catalog.MetaIdentity}\" WHERE \"tbl\" = @n", ("@n", t.Name));
-			return v is DBNull ? null : v;
 		}
 
 		// ------------------------------------------------------------ SQLite helpers
@@ -509,27 +437,11 @@ namespace SqlServerStandIn
 			string name = NormalizeVarName(p.Name);
 			string typeName = p.SqlType;
 			List<ColumnInfo> ttCols = typeName != null ? m_Catalog.TableTypeColumns(typeName) : null;
-			if (p.TableRows != null || ttCols != null)
+			if (p.TableRows != null && ttCols == null)
+				throw new SqlErrorException(2715, $"Column, parameter, or variable {name}: Cannot find data type {typeName}.");
+			if (ttCols != null)
 			{
 				var cols = ttCols;
-				if (cols == null)
-				{
-					cols = new List<ColumnInfo>();
-					var tc = p.TableColumns ?? new List<ResultColumn>();
-					for (int i = 0; i < tc.Count; i++)
-					{
-						string cn = string.IsNullOrEmpty(tc[i].Name) ? (tc.Count == 1 ? "Value" : "Column" + (i + 1)) : tc[i].Name;
-						var t = TType.Parse(tc[i].SqlType) ?? TType.NVarCharMax;
-						if (t.HasLength && tc[i].MaxLength != 0)
-							t = new TType(t.Name, tc[i].MaxLength);
-						cols.Add(new ColumnInfo { Name = cn, Type = t, Ordinal = i });
-					}
-					if (cols.Count == 0 && p.TableRows != null && p.TableRows.Count > 0)
-					{
-						for (int i = 0; i < p.TableRows[0].Length; i++)
-							cols.Add(new ColumnInfo { Name = p.TableRows[0].Length == 1 ? "Value" : "Column" + (i + 1), Type = Values.TypeOfNet(p.TableRows[0][i]) ?? TType.NVarCharMax, Ordinal = i });
-					}
-				}
 				var ti = CreateTempTable(frame, "_tvp_", cols);
 				if (p.TableRows != null && p.TableRows.Count > 0)
 				{
@@ -558,13 +470,13 @@ namespace SqlServerStandIn
 			frame.Vars[name] = new Variable { Name = name, Type = type, Value = Values.ToNet(value, type) };
 		}
 
-		/// <summary>Creates a per-connection temp table for a table variable, TVP or trigger table.</summary>
+		/// <summary>Creates a per-connection temp table for a table-valued parameter.</summary>
 		TableInfo CreateTempTable(Frame frame, string prefix, List<ColumnInfo> cols)
 		{
 			string name = prefix + (++m_TempCounter).ToString(CultureInfo.InvariantCulture);
 			string defs = string.Join(", ", cols.Select(c => Catalog.Q(c.Name) + " " + Catalog.Q((c.Type ?? TType.NVarCharMax).ToString()) + (c.Type != null && c.Type.NoCase ? " COLLATE NOCASE" : "")));
 			Guard(() => Exec("CREATE TEMP TABLE " + Catalog.Q(name) + " (" + defs + ")"));
-			frame?.TempTables.Add("temp." + Catalog.Q(name));
+			frame.TempTables.Add("temp." + Catalog.Q(name));
 			return new TableInfo { Name = name, SqlName = "temp." + Catalog.Q(name), Columns = cols };
 		}
 
@@ -575,36 +487,12 @@ namespace SqlServerStandIn
 			frame.TempTables.Clear();
 		}
 
-		void AssignVariable(string name, AssignmentKind kind, object storageValue, TType valueType)
+		void AssignVariable(string name, object storageValue)
 		{
 			var v = FindVariable(name);
 			if (v == null || v.Table != null)
 				throw new SqlErrorException(137, $"Must declare the scalar variable \"{name}\".");
-			object val = storageValue;
-			if (kind != AssignmentKind.Equals)
-			{
-				object cur = Values.ToStorage(v.Value);
-				if (cur is DBNull || val == null || val is DBNull)
-					val = null;
-				else if (v.Type.IsString)
-					val = SqlFunctions.AsString(cur) + SqlFunctions.AsString(val);
-				else
-				{
-					double a = Convert.ToDouble(cur, CultureInfo.InvariantCulture), b = Convert.ToDouble(val, CultureInfo.InvariantCulture);
-					double r;
-					switch (kind)
-					{
-						case AssignmentKind.AddEquals: r = a + b; break;
-						case AssignmentKind.SubtractEquals: r = a - b; break;
-						case AssignmentKind.MultiplyEquals: r = a * b; break;
-						case AssignmentKind.DivideEquals: r = v.Type.IsInteger ? Math.Truncate(a / b) : a / b; break;
-						case AssignmentKind.ModEquals: r = a % b; break;
-						default: throw new SqlErrorException(40000, "The SQL Server stand-in does not support this assignment operator.");
-					}
-					val = r;
-				}
-			}
-			v.Value = Values.ToNet(val is DBNull ? null : val, v.Type);
+			v.Value = Values.ToNet(storageValue is DBNull ? null : storageValue, v.Type);
 		}
 
 		object EvalScalar(ScalarExpression e, out TType type)
@@ -635,15 +523,7 @@ namespace SqlServerStandIn
 
 		void ExecStatement(TSqlStatement st, Frame f)
 		{
-			try
-			{
-				Guard(() => ExecStatementCore(st, f));
-			}
-			catch (SqlErrorException ex)
-			{
-				m_LastError = ex.Number;
-				throw;
-			}
+			Guard(() => ExecStatementCore(st, f));
 		}
 
 		void ExecStatementCore(TSqlStatement st, Frame f)
@@ -666,21 +546,12 @@ namespace SqlServerStandIn
 					foreach (var d in s.Declarations)
 						DeclareVariable(d, f);
 					break;
-				case DeclareTableVariableStatement s:
-				{
-					string name = NormalizeVarName(s.Body.VariableName.Value);
-					var cols = TableDefinitionColumns(s.Body.Definition);
-					var ti = CreateTempTable(f, "_tv_", cols);
-					f.Vars[name] = new Variable { Name = name, Table = ti };
-					break;
-				}
 				case SetVariableStatement s:
 				{
-					if (s.Expression == null)
-						throw NotSupported(s, "SET with cursors or method calls");
-					TType t;
-					object v = EvalScalar(s.Expression, out t);
-					AssignVariable(s.Variable.Name, s.AssignmentKind, v, t);
+					if (s.Expression == null || s.AssignmentKind != AssignmentKind.Equals)
+						throw NotSupported(s, "this SET form");
+					object v = EvalScalar(s.Expression, out _);
+					AssignVariable(s.Variable.Name, v);
 					m_RowCount = 1;
 					break;
 				}
@@ -690,78 +561,8 @@ namespace SqlServerStandIn
 					else if (s.ElseStatement != null)
 						ExecStatement(s.ElseStatement, f);
 					break;
-				case WhileStatement s:
-				{
-					int guard = 0;
-					while (EvalBool(s.Predicate))
-					{
-						if (++guard > 10000000)
-							throw new SqlErrorException(40000, "WHILE loop ran too long in the SQL Server stand-in.");
-						try
-						{
-							ExecStatement(s.Statement, f);
-						}
-						catch (BreakSignal)
-						{
-							break;
-						}
-						catch (ContinueSignal)
-						{
-						}
-					}
-					break;
-				}
-				case BreakStatement _:
-					throw new BreakSignal();
-				case ContinueStatement _:
-					throw new ContinueSignal();
 				case BeginEndBlockStatement s:
 					ExecList(s.StatementList.Statements, f);
-					break;
-				case TryCatchStatement s:
-				{
-					try
-					{
-						ExecList(s.TryStatements.Statements, f);
-					}
-					catch (SqlErrorException ex)
-					{
-						var save = m_CatchError;
-						m_CatchError = ex;
-						try
-						{
-							ExecList(s.CatchStatements.Statements, f);
-						}
-						finally
-						{
-							m_CatchError = save;
-						}
-					}
-					break;
-				}
-				case ReturnStatement s:
-				{
-					object v = null;
-					if (s.Expression != null)
-						v = Values.ToNet(EvalScalar(s.Expression, out _), TType.Int);
-					throw new ReturnSignal { Value = v };
-				}
-				case PrintStatement _:
-					break;
-				case ThrowStatement s:
-				{
-					if (s.ErrorNumber == null)
-					{
-						if (m_CatchError != null)
-							throw m_CatchError;
-						throw new SqlErrorException(10704, "To rethrow an error, a THROW statement must be used inside a CATCH block.");
-					}
-					int number = Convert.ToInt32(EvalScalar(s.ErrorNumber, out _), CultureInfo.InvariantCulture);
-					string msg = SqlFunctions.AsString(EvalScalar(s.Message, out _));
-					throw new SqlErrorException(number, msg, 16);
-				}
-				case RaiseErrorStatement s:
-					RaiseError(s);
 					break;
 				case PredicateSetStatement s:
 					if ((s.Options & SetOptions.NoCount) != 0)
@@ -779,55 +580,12 @@ namespace SqlServerStandIn
 						default: m_Isolation = System.Data.IsolationLevel.ReadCommitted; break;
 					}
 					break;
-				case SetOnOffStatement _:
-				case SetCommandStatement _:
-				case SetRowCountStatement _:
-				case SetTextSizeStatement _:
-				case SetErrorLevelStatement _:
-					break;
-				case BeginTransactionStatement _:
-					BeginTran();
-					break;
-				case CommitTransactionStatement _:
-					if (m_TranCount == 0)
-						throw new SqlErrorException(3902, "The COMMIT TRANSACTION request has no corresponding BEGIN TRANSACTION.");
-					if (--m_TranCount == 0)
-						Exec("COMMIT");
-					break;
-				case RollbackTransactionStatement s:
-				{
-					if (m_TranCount == 0)
-						throw new SqlErrorException(3903, "The ROLLBACK TRANSACTION request has no corresponding BEGIN TRANSACTION.");
-					string spName = s.Name?.Identifier?.Value ?? s.Name?.Value;
-					if (spName != null && m_SavePoints.Contains(spName))
-						Exec("ROLLBACK TO " + Catalog.Q("tsql_save_" + spName));
-					else
-						RollbackAll();
-					break;
-				}
-				case SaveTransactionStatement s:
-				{
-					string spName = s.Name?.Identifier?.Value ?? s.Name?.Value ?? "save";
-					if (m_TranCount == 0)
-						throw new SqlErrorException(628, "Cannot issue SAVE TRANSACTION when there is no active transaction.");
-					Exec("SAVEPOINT " + Catalog.Q("tsql_save_" + spName));
-					m_SavePoints.Add(spName);
-					break;
-				}
-				case UseStatement s:
-					m_DatabaseName = s.DatabaseName.Value;
-					break;
-				case ExecuteStatement s:
-					ExecExecute(s, f);
-					break;
 				default:
-					if (!ExecDdl(st, f))
+					if (!ExecDdl(st))
 						throw NotSupported(st, "this statement");
 					break;
 			}
 		}
-
-		readonly HashSet<string> m_SavePoints = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
 		static SqlErrorException NotSupported(TSqlFragment f, string what) =>
 			new SqlErrorException(40000, $"The SQL Server stand-in does not support {what} ({f.GetType().Name}, line {f.StartLine}): {SqlTranslator.Text(f)}");
@@ -835,89 +593,19 @@ namespace SqlServerStandIn
 		void DeclareVariable(DeclareVariableElement d, Frame f)
 		{
 			string name = NormalizeVarName(d.VariableName.Value);
-			Variable existing;
-			if (f.Vars.TryGetValue(name, out existing) && existing.Table == null)
-			{
-				// A DECLARE met again (in a loop body) keeps the variable; an initializer assigns again.
-				if (d.Value != null)
-					existing.Value = Values.ToNet(EvalScalar(d.Value, out _), existing.Type);
-				return;
-			}
-			if (d.DataType is UserDataTypeReference udt)
-			{
-				var ttCols = m_Catalog.TableTypeColumns(udt.Name.BaseIdentifier.Value);
-				if (ttCols != null)
-				{
-					f.Vars[name] = new Variable { Name = name, Table = CreateTempTable(f, "_tv_", ttCols) };
-					return;
-				}
-			}
+			if (f.Vars.ContainsKey(name))
+				throw new SqlErrorException(134, $"The variable name '{name}' has already been declared. Variable names must be unique within a query batch or stored procedure.");
 			var type = TType.FromDataType(d.DataType);
 			var v = new Variable { Name = name, Type = type };
 			f.Vars[name] = v;
 			if (d.Value != null)
-			{
-				TType t;
-				object val = EvalScalar(d.Value, out t);
-				v.Value = Values.ToNet(val, type);
-			}
-		}
-
-		void RaiseError(RaiseErrorStatement s)
-		{
-			object first = EvalScalar(s.FirstParameter, out _);
-			int severity = Convert.ToInt32(EvalScalar(s.SecondParameter, out _) ?? 16L, CultureInfo.InvariantCulture);
-			var args = s.OptionalParameters.Select(p => EvalScalar(p, out _)).ToList();
-			int number = 50000;
-			string msg;
-			if (first is long l)
-			{
-				number = (int)l;
-				msg = "Error " + l;
-			}
-			else
-				msg = FormatRaiseError(SqlFunctions.AsString(first), args);
-			if (severity <= 10)
-				return;
-			throw new SqlErrorException(number, msg, (byte)Math.Min(severity, 25));
-		}
-
-		static string FormatRaiseError(string fmt, List<object> args)
-		{
-			var sb = new System.Text.StringBuilder();
-			int ai = 0;
-			for (int i = 0; i < fmt.Length; i++)
-			{
-				if (fmt[i] == '%' && i + 1 < fmt.Length)
-				{
-					int j = i + 1;
-					while (j < fmt.Length && "-+ #0123456789.lhI".IndexOf(fmt[j]) >= 0)
-						j++;
-					if (j < fmt.Length && "sdiuoxX".IndexOf(fmt[j]) >= 0)
-					{
-						sb.Append(ai < args.Count ? (args[ai] == null ? "(null)" : SqlFunctions.AsString(args[ai])) : "");
-						ai++;
-						i = j;
-						continue;
-					}
-					if (fmt[j < fmt.Length ? j : i] == '%')
-					{
-						sb.Append('%');
-						i = j;
-						continue;
-					}
-				}
-				sb.Append(fmt[i]);
-			}
-			return sb.ToString();
+				v.Value = Values.ToNet(EvalScalar(d.Value, out _), type);
 		}
 
 		// ------------------------------------------------------------ SELECT
 
 		void ExecSelect(SelectStatement s)
 		{
-			if (s.Into != null)
-				throw NotSupported(s, "SELECT ... INTO");
 			var tr = new SqlTranslator(this);
 			List<OutCol> cols;
 			string sql = tr.SelectStatement(s, null, out cols);
@@ -931,7 +619,7 @@ namespace SqlServerStandIn
 				foreach (var row in rows)
 				{
 					for (int i = 0; i < cols.Count; i++)
-						AssignVariable(cols[i].AssignTo, cols[i].AssignKind, row[i], cols[i].Type);
+						AssignVariable(cols[i].AssignTo, row[i]);
 				}
 				m_RowCount = rows.Count;
 				return;

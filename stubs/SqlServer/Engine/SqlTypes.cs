@@ -41,14 +41,7 @@ namespace SqlServerStandIn
 			int dot = name.LastIndexOf('.');
 			if (dot >= 0)
 				name = name.Substring(dot + 1).Trim('[', ']');
-			switch (name)
-			{
-				case "integer": return "int";
-				case "sysname": return "nvarchar";
-				case "national character varying": return "nvarchar";
-				case "rowversion": return "timestamp";
-				default: return name;
-			}
+			return name;
 		}
 
 		/// <summary>Parses "nvarchar(50)", "varbinary(max)", "decimal(18, 2)", "bigint".</summary>
@@ -59,10 +52,7 @@ namespace SqlServerStandIn
 			text = text.Trim();
 			int p = text.IndexOf('(');
 			if (p < 0)
-			{
-				var t = new TType(text);
-				return t.Name == "sysname" ? new TType("nvarchar", 128) : t;
-			}
+				return new TType(text);
 			string name = text.Substring(0, p);
 			string args = text.Substring(p + 1).TrimEnd(')', ' ');
 			string[] parts = args.Split(',');
@@ -89,8 +79,6 @@ namespace SqlServerStandIn
 				return null;
 			string name = dt.Name.BaseIdentifier.Value;
 			var prm = (dt as ParameterizedDataTypeReference)?.Parameters;
-			if (name.Equals("sysname", StringComparison.OrdinalIgnoreCase))
-				return new TType("nvarchar", 128);
 			var t = new TType(name);
 			if (prm == null || prm.Count == 0)
 			{
@@ -104,7 +92,7 @@ namespace SqlServerStandIn
 			int a1 = prm.Count > 1 ? ParseLen(prm[1].Value) : 0;
 			if (t.IsDecimal)
 				return new TType(name, -1, a0, a1);
-			if (t.Name == "datetime2" || t.Name == "time" || t.Name == "datetimeoffset" || t.Name == "float")
+			if (t.Name == "datetime2" || t.Name == "float")
 				return t;
 			return new TType(name, a0);
 		}
@@ -120,14 +108,13 @@ namespace SqlServerStandIn
 		}
 
 		public bool HasLength => Name == "char" || Name == "nchar" || Name == "varchar" || Name == "nvarchar" || Name == "binary" || Name == "varbinary";
-		public bool IsDecimal => Name == "decimal" || Name == "numeric" || Name == "money" || Name == "smallmoney";
-		public bool IsString => Name == "char" || Name == "nchar" || Name == "varchar" || Name == "nvarchar" || Name == "text" || Name == "ntext" || Name == "xml" || Name == "sysname";
-		public bool IsUnicode => Name == "nchar" || Name == "nvarchar" || Name == "ntext" || Name == "xml" || Name == "sysname";
-		public bool IsBinary => Name == "binary" || Name == "varbinary" || Name == "image" || Name == "timestamp";
+		public bool IsDecimal => Name == "decimal" || Name == "numeric";
+		public bool IsString => Name == "char" || Name == "nchar" || Name == "varchar" || Name == "nvarchar";
+		public bool IsUnicode => Name == "nchar" || Name == "nvarchar";
+		public bool IsBinary => Name == "binary" || Name == "varbinary";
 		public bool IsInteger => Name == "int" || Name == "bigint" || Name == "smallint" || Name == "tinyint" || Name == "bit";
-		public bool IsDateTime => Name == "datetime" || Name == "datetime2" || Name == "smalldatetime" || Name == "date";
-		public bool IsNumeric => IsInteger || IsDecimal || Name == "float" || Name == "real";
-		public bool IsMax => (HasLength && Length < 0) || Name == "text" || Name == "ntext" || Name == "image" || Name == "xml";
+		public bool IsDateTime => Name == "datetime" || Name == "datetime2";
+		public bool IsMax => HasLength && Length < 0;
 		/// <summary>Whether text comparisons on a column of this type are case-insensitive (COLLATE NOCASE).</summary>
 		public bool NoCase => IsString || Name == "uniqueidentifier";
 
@@ -140,21 +127,14 @@ namespace SqlServerStandIn
 				{
 					case "datetime2": return 30;
 					case "datetime": return 29;
-					case "smalldatetime": return 28;
-					case "date": return 27;
 					case "float": return 25;
-					case "real": return 24;
 					case "decimal": case "numeric": return 23;
-					case "money": return 22;
-					case "smallmoney": return 21;
 					case "bigint": return 20;
 					case "int": return 19;
 					case "smallint": return 18;
 					case "tinyint": return 17;
 					case "bit": return 16;
 					case "uniqueidentifier": return 14;
-					case "ntext": return 13;
-					case "text": return 12;
 					case "nvarchar": return 11;
 					case "nchar": return 10;
 					case "varchar": return 9;
@@ -174,14 +154,7 @@ namespace SqlServerStandIn
 				if (IsString) return "nvarchar";
 				if (IsBinary) return "varbinary";
 				if (IsDecimal) return "decimal";
-				switch (Name)
-				{
-					case "real": return "float";
-					case "smalldatetime": return "datetime";
-					case "date": return "datetime2";
-					case "time": case "datetimeoffset": case "sql_variant": return "nvarchar";
-					default: return Name;
-				}
+				return Name;
 			}
 		}
 
@@ -213,25 +186,16 @@ namespace SqlServerStandIn
 				case DBNull _: return DBNull.Value;
 				case Guid g: return FormatGuid(g);
 				case DateTime d: return FormatDate(d);
-				case DateTimeOffset dto: return dto.ToString("yyyy-MM-dd HH:mm:ss.fffffff zzz", CultureInfo.InvariantCulture);
-				case TimeSpan ts: return ts.ToString("c", CultureInfo.InvariantCulture);
 				case bool b: return b ? 1L : 0L;
 				case byte x: return (long)x;
-				case sbyte x: return (long)x;
 				case short x: return (long)x;
-				case ushort x: return (long)x;
 				case int x: return (long)x;
-				case uint x: return (long)x;
 				case long x: return x;
-				case ulong x: return (long)x;
-				case float x: return (double)x;
 				case double x: return x;
 				case decimal x: return (double)x;
-				case char c: return c.ToString();
 				case string s: return s;
 				case byte[] b: return b;
-				case char[] ca: return new string(ca);
-				default: return Convert.ToString(v, CultureInfo.InvariantCulture);
+				default: throw new SqlErrorException(40000, "The SQL Server stand-in does not store values of type " + v.GetType().Name + ".");
 			}
 		}
 
@@ -289,18 +253,13 @@ namespace SqlServerStandIn
 					case "bigint": return IntegerOf(v, t);
 					case "decimal":
 					case "numeric":
-					case "money":
-					case "smallmoney":
 					{
 						decimal d = v is decimal dd ? dd : v is string ds ? decimal.Parse(ds.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture) : Convert.ToDecimal(Numeric(v, t), CultureInfo.InvariantCulture);
-						if (t.Name == "money" || t.Name == "smallmoney")
-							return Math.Round(d, 4, MidpointRounding.AwayFromZero);
 						if (t.Precision > 0)
 							return Math.Round(d, t.Scale, MidpointRounding.AwayFromZero);
 						return d;
 					}
 					case "float":
-					case "real":
 						return v is string fs ? double.Parse(fs.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture) : Convert.ToDouble(Numeric(v, t), CultureInfo.InvariantCulture);
 					case "uniqueidentifier":
 						switch (v)
@@ -318,47 +277,31 @@ namespace SqlServerStandIn
 						}
 					case "datetime":
 					case "datetime2":
-					case "smalldatetime":
-					case "date":
 					{
 						DateTime d;
 						switch (v)
 						{
 							case DateTime dt: d = dt; break;
-							case DateTimeOffset dto: d = dto.UtcDateTime; break;
 							case string s:
 								if (!TryParseDate(s, out d))
 									throw ConversionError(v, t);
 								break;
-							case long l: d = new DateTime(1900, 1, 1).AddDays(l); break;
-							case double dbl: d = new DateTime(1900, 1, 1).AddDays(dbl); break;
 							default: throw ConversionError(v, t);
 						}
-						if (t.Name == "date")
-							d = d.Date;
-						else if (t.Name == "datetime")
+						if (t.Name == "datetime")
 							d = RoundDateTime(d);
 						return d;
 					}
 					case "binary":
 					case "varbinary":
-					case "image":
-					case "timestamp":
 						switch (v)
 						{
 							case byte[] b: return b;
-							case string s: return t.Name == "timestamp" ? Encoding.UTF8.GetBytes(s) : Encoding.Unicode.GetBytes(s);
-							case Guid g: return g.ToByteArray();
-							case long l:
-							{
-								byte[] b = BitConverter.GetBytes(l);
-								Array.Reverse(b);
-								return b;
-							}
-							default: return Encoding.Unicode.GetBytes(Convert.ToString(v, CultureInfo.InvariantCulture));
+							case string s: return Encoding.Unicode.GetBytes(s);
+							default: throw ConversionError(v, t);
 						}
 					default:
-						if (t.IsString || t.ReportedName == "nvarchar")
+						if (t.IsString)
 						{
 							string s;
 							switch (v)
