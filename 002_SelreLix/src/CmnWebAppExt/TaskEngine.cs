@@ -163,50 +163,38 @@ SELECT CAST(SCOPE_IDENTITY() AS BIGINT);",
 					m_CancelledQueued.Add(taskID);	// a claim between here and the UPDATE below starts it cancelled
 			}
 
-			using (SqlProcessor sp = new SqlProcessor(ConnectionString, true, CommandTimeout, IsolationLevel.ReadCommitted))
-			{
-				sp.ExecuteSqlWithAbort(
+			ExecuteCommitted(
 @"UPDATE [dbo].[_WebApp_BackgroundTask]
 SET Status = @error, ErrorMsg = @msg, UpdateTime = @now
 WHERE TaskID = @taskID AND Status = @queued;",
-					DbExtensions.MakeSqlParameter("@error", (int)_WebApp_BackgroundTask.STATUS.ERROR),
-					DbExtensions.MakeSqlParameter("@msg", _WebApp_BackgroundTask.CancelledMessage),
-					DbExtensions.MakeSqlParameter("@now", DateTime.UtcNow),
-					DbExtensions.MakeSqlParameter("@taskID", taskID),
-					DbExtensions.MakeSqlParameter("@queued", (int)_WebApp_BackgroundTask.STATUS.QUEUED)
-					);
-				sp.Commit();
-			}
+				DbExtensions.MakeSqlParameter("@error", (int)_WebApp_BackgroundTask.STATUS.ERROR),
+				DbExtensions.MakeSqlParameter("@msg", _WebApp_BackgroundTask.CancelledMessage),
+				DbExtensions.MakeSqlParameter("@now", DateTime.UtcNow),
+				DbExtensions.MakeSqlParameter("@taskID", taskID),
+				DbExtensions.MakeSqlParameter("@queued", (int)_WebApp_BackgroundTask.STATUS.QUEUED)
+				);
 		}
 
 		/// <summary>Stores a running task's progress XML (TaskContext.SetUserStatus).</summary>
 		public void SetUserStatus(long taskID, XElement status)
 		{
-			using (SqlProcessor sp = new SqlProcessor(ConnectionString, true, CommandTimeout, IsolationLevel.ReadCommitted))
-			{
-				sp.ExecuteSqlWithAbort(
-					"UPDATE [dbo].[_WebApp_BackgroundTask] SET UserStatus = @status, UpdateTime = @now WHERE TaskID = @taskID;",
-					DbExtensions.MakeSqlParameter("@status", status == null ? null : status.ToString(SaveOptions.DisableFormatting)),
-					DbExtensions.MakeSqlParameter("@now", DateTime.UtcNow),
-					DbExtensions.MakeSqlParameter("@taskID", taskID)
-					);
-				sp.Commit();
-			}
+			ExecuteCommitted(
+				"UPDATE [dbo].[_WebApp_BackgroundTask] SET UserStatus = @status, UpdateTime = @now WHERE TaskID = @taskID;",
+				DbExtensions.MakeSqlParameter("@status", status == null ? null : status.ToString(SaveOptions.DisableFormatting)),
+				DbExtensions.MakeSqlParameter("@now", DateTime.UtcNow),
+				DbExtensions.MakeSqlParameter("@taskID", taskID)
+				);
 		}
 
 		/// <summary>Deletes the rows of tasks that ended before the given age.</summary>
 		public void PurgeFinishedTasks(TimeSpan age)
 		{
-			using (SqlProcessor sp = new SqlProcessor(ConnectionString, true, CommandTimeout, IsolationLevel.ReadCommitted))
-			{
-				sp.ExecuteSqlWithAbort(
-					"DELETE FROM [dbo].[_WebApp_BackgroundTask] WHERE (Status = @completed OR Status = @error) AND UpdateTime < @before;",
-					DbExtensions.MakeSqlParameter("@completed", (int)_WebApp_BackgroundTask.STATUS.COMPLETED),
-					DbExtensions.MakeSqlParameter("@error", (int)_WebApp_BackgroundTask.STATUS.ERROR),
-					DbExtensions.MakeSqlParameter("@before", DateTime.UtcNow.Subtract(age))
-					);
-				sp.Commit();
-			}
+			ExecuteCommitted(
+				"DELETE FROM [dbo].[_WebApp_BackgroundTask] WHERE (Status = @completed OR Status = @error) AND UpdateTime < @before;",
+				DbExtensions.MakeSqlParameter("@completed", (int)_WebApp_BackgroundTask.STATUS.COMPLETED),
+				DbExtensions.MakeSqlParameter("@error", (int)_WebApp_BackgroundTask.STATUS.ERROR),
+				DbExtensions.MakeSqlParameter("@before", DateTime.UtcNow.Subtract(age))
+				);
 		}
 
 		/// <summary>Starts every queued task this engine has a body for, until no kick is pending.</summary>
@@ -336,18 +324,24 @@ WHERE TaskID = @taskID AND Status = @queued;",
 
 		private void FinishTask(long taskID, _WebApp_BackgroundTask.STATUS status, string errorMsg, string errorDetail)
 		{
-			using (SqlProcessor sp = new SqlProcessor(ConnectionString, true, CommandTimeout, IsolationLevel.ReadCommitted))
-			{
-				sp.ExecuteSqlWithAbort(
+			ExecuteCommitted(
 @"UPDATE [dbo].[_WebApp_BackgroundTask]
 SET Status = @status, ErrorMsg = @errorMsg, ErrorDetail = @errorDetail, UpdateTime = @now
 WHERE TaskID = @taskID;",
-					DbExtensions.MakeSqlParameter("@status", (int)status),
-					DbExtensions.MakeSqlParameter("@errorMsg", errorMsg),
-					DbExtensions.MakeSqlParameter("@errorDetail", errorDetail),
-					DbExtensions.MakeSqlParameter("@now", DateTime.UtcNow),
-					DbExtensions.MakeSqlParameter("@taskID", taskID)
-					);
+				DbExtensions.MakeSqlParameter("@status", (int)status),
+				DbExtensions.MakeSqlParameter("@errorMsg", errorMsg),
+				DbExtensions.MakeSqlParameter("@errorDetail", errorDetail),
+				DbExtensions.MakeSqlParameter("@now", DateTime.UtcNow),
+				DbExtensions.MakeSqlParameter("@taskID", taskID)
+				);
+		}
+
+		/// <summary>Runs one statement in a read-committed transaction of its own and commits it.</summary>
+		private void ExecuteCommitted(string sql, params object[] parameters)
+		{
+			using (SqlProcessor sp = new SqlProcessor(ConnectionString, true, CommandTimeout, IsolationLevel.ReadCommitted))
+			{
+				sp.ExecuteSqlWithAbort(sql, parameters);
 				sp.Commit();
 			}
 		}

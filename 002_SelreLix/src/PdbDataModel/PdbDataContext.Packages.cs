@@ -258,10 +258,7 @@ namespace PdbDataModel
 				historySignature.Data.ApplyOrder = (Database.SqlQuery<long?>("SELECT MAX(ApplyOrder) FROM _PackageHistory;").Single() ?? 0) + 1;
 				historySignature.Sign(privateKey);
 			}
-			Database.ExecuteSqlCommand(
-@"INSERT INTO _PackageHistory(PackageID, ApplyOrder, PackageData, Signature, SignatureTime, AffectedRegion, Description, UserGUID)
-VALUES (@packageID, @applyOrder, @packageData, @signature, @signatureTime, @affectedRegion, @description, @userGUID);",
-				MakeHistoryParameters(package.PackageID, historySignature, packageData, package.Description));
+			Database.ExecuteSqlCommand(InsertHistorySql, MakeHistoryParameters(package.PackageID, historySignature, packageData, package.Description));
 			if (unapplied.Changes.Any())
 			{
 				Database.ExecuteSqlCommand("INSERT INTO _UnresolvedConflicts(PackageID, UnappliedData) VALUES (@packageID, @data);",

@@ -48,14 +48,15 @@ namespace PdbDataModel
 
 		internal static string GetSetting(SqlProcessor sp, bool bGlobal, string name)
 		{
-			return sp.SqlQuery<string>(
-				string.Format("SELECT Value FROM {0} WHERE Name = @name;", bGlobal ? "PdbConfig_Global" : "PdbConfig_Local"),
-				NameParameter(name)).SingleOrDefault();
+			return bGlobal ? PdbSettings.GetGlobalSetting(sp, name) : PdbSettings.GetLocalSetting(sp, name);
 		}
 
 		internal static void SetSetting(SqlProcessor sp, bool bGlobal, string name, string value)
 		{
-			sp.ExecuteSqlWithAbort(UpsertSettingSql(bGlobal ? "PdbConfig_Global" : "PdbConfig_Local"), NameParameter(name), ValueParameter(value));
+			if (bGlobal)
+				PdbSettings.SetGlobalSetting(sp, name, value);
+			else
+				PdbSettings.SetLocalSetting(sp, name, value);
 		}
 
 		/// <summary>The named global and local settings (null values for missing ones).</summary>
@@ -157,11 +158,13 @@ namespace PdbDataModel
 			signature.Data.AffectedRegion = CrossRegionGUID;
 			signature.Data.HashValue = PackageSignature.ComputeHash(data);
 			signature.Sign(GetSetting(sp, false, "Private key"));
-			sp.ExecuteSqlWithAbort(
-@"INSERT INTO _PackageHistory(PackageID, ApplyOrder, PackageData, Signature, SignatureTime, AffectedRegion, Description, UserGUID)
-VALUES (@packageID, @applyOrder, @packageData, @signature, @signatureTime, @affectedRegion, @description, @userGUID);",
-				MakeHistoryParameters(package.PackageID, signature, data, package.Description));
+			sp.ExecuteSqlWithAbort(InsertHistorySql, MakeHistoryParameters(package.PackageID, signature, data, package.Description));
 		}
+
+		/// <summary>Appends a package to _PackageHistory; its parameters come from MakeHistoryParameters.</summary>
+		internal const string InsertHistorySql =
+@"INSERT INTO _PackageHistory(PackageID, ApplyOrder, PackageData, Signature, SignatureTime, AffectedRegion, Description, UserGUID)
+VALUES (@packageID, @applyOrder, @packageData, @signature, @signatureTime, @affectedRegion, @description, @userGUID);";
 
 		internal static SqlParameter[] MakeHistoryParameters(Guid packageID, PackageSignature signature, byte[] data, string description)
 		{
@@ -212,9 +215,7 @@ VALUES (@packageID, @applyOrder, @packageData, @signature, @signatureTime, @affe
 				done++;
 				progress?.Invoke(done);
 			}
-			SetSetting(sp, false, "Main Schema", schema.MainSchema.ToString());
-			SetSetting(sp, false, "Sync Schema", schema.SyncSchema.ToString());
-			SetSetting(sp, false, "Proc Schema", schema.ProcSchema.ToString());
+			PdbSettings.SetSchema(sp, schema.MainSchema, schema.SyncSchema, schema.ProcSchema);
 			progress?.Invoke(done + 3);
 		}
 	}

@@ -194,13 +194,8 @@ namespace PdbDataModel
 
 		protected override void Dispose(bool disposing)
 		{
-			if (disposing && m_Transaction != null)
-			{
-				if (m_Transaction.Connection != null)
-					m_Transaction.Rollback();
-				m_Transaction.Dispose();
-				m_Transaction = null;
-			}
+			if (disposing)
+				Rollback();
 			base.Dispose(disposing);
 		}
 
