@@ -36,7 +36,8 @@ namespace SelreLix.Tests
 		private static bool s_DataAdded;
 
 		private readonly ServiceFixture m_Service;
-		private readonly string m_Folder = Path.Combine(Path.GetTempPath(), "selrelix-pub-" + Guid.NewGuid().ToString("N"));
+		// Relative to the working directory, as a destination setting may give a folder.
+		private readonly string m_Folder = "selrelix-pub-" + Guid.NewGuid().ToString("N");
 		private readonly IPdbSchema m_Schema = PdbSchema.GetSchemaObject(ConstDef.Num.PDB_MAX_SYNCH_SCHEMA);
 
 		public PublishJobTests(ServiceFixture service)
@@ -170,6 +171,29 @@ INSERT INTO PdbJobEquipment (EquipmentGUID, JobGUID, RegionGUID, EquipmentName) 
 				{
 					Environment.SetEnvironmentVariable("AWS_ENDPOINT_URL_S3", null);
 				}
+			}
+		}
+
+		[Fact]
+		public void PublisherStreamRewritesPartOfAStoredBlock()
+		{
+			DateTime t = new DateTime(2025, 1, 2, 3, 4, 5, DateTimeKind.Utc);
+			byte[] data = Enumerable.Range(0, 1000).Select(i => (byte)i).ToArray();
+			using (IPublisher publisher = new LocalFolderPublisher(m_Folder))
+			{
+				using (PublisherStream stream = new PublisherStream(publisher, t, RegionA, "PdbJob"))
+				{
+					stream.Write(data, 0, data.Length);
+					// Into the middle of the stored bytes: those after the write stay.
+					stream.Position = 500;
+					stream.Write(new byte[] { 0xFF, 0xFF }, 0, 2);
+					// Past the end of the stored bytes, inside their block: the gap reads as zeros.
+					stream.Position = 1200;
+					stream.Write(new byte[] { 0xEE }, 0, 1);
+				}
+				data[500] = data[501] = 0xFF;
+				byte[] expected = data.Concat(new byte[200]).Concat(new byte[] { 0xEE }).ToArray();
+				Assert.Equal(expected, publisher.GetDataBlock(t, RegionA, "PdbJob", 0));
 			}
 		}
 

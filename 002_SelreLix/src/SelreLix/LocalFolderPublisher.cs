@@ -116,7 +116,8 @@ namespace SelreLix
 
       public string[] GetDirectories()
       {
-        return Directory.GetDirectories(m_RootPath);
+        // Names relative to the root, as the other paths given to this service are.
+        return Array.ConvertAll(Directory.GetDirectories(m_RootPath), Path.GetFileName);
       }
 
       public void DeleteDirectory(string directoryName)

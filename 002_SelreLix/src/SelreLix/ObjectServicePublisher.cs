@@ -15,6 +15,7 @@ namespace SelreLix
     public ObjectServicePublisher(ISimpleObjectService objectService, bool bDisposeService = true)
     {
       m_ObjectService = objectService;
+      m_bDisposeService = bDisposeService;
     }
 
     ~ObjectServicePublisher()
@@ -30,7 +31,7 @@ namespace SelreLix
 
     public virtual void Dispose(bool bDisposing)
     {
-      if (bDisposing)
+      if (bDisposing && m_bDisposeService)
       {
         m_ObjectService.Dispose();
       }
@@ -251,6 +252,7 @@ namespace SelreLix
     private const string PUBLISH_INFO_FILENAME = "_PublishInfo.json";
     private const string VERIFY_COMPLETE_FILE = "Completed.txt";
     private ISimpleObjectService m_ObjectService;
+    private bool m_bDisposeService;
     private static readonly log4net.ILog log = log4net.LogManager.GetLogger(
                           MethodInfo.GetCurrentMethod().DeclaringType);
 

@@ -20,6 +20,8 @@ namespace SelreLix
         protected long m_Position = 0;        
         protected byte[]  m_BlockBuffer = null;
         protected int m_BufferPos =0;
+        /// <summary>Bytes of the block in m_BlockBuffer that are stored already; a flush keeps them.</summary>
+        protected int m_BufferLength = 0;
         protected bool m_bFlushed = true;
 
         public PublisherStream(IPublisher publisher, DateTime publishTime, string regionGUID, string tableName)
@@ -75,15 +77,18 @@ namespace SelreLix
                 // position of 500.
                 m_BufferPos =(int)(value % m_BlockBuffer.Length);
                 m_Position = value - m_BufferPos;
+                m_BufferLength = 0;
                 if (m_BufferPos > 0)
                 {
-                    // Seeking into the middle of a stored block reloads its leading bytes, so the
-                    // next partial flush rewrites that block with them rather than with stale
-                    // buffer contents.
+                    // Seeking into the middle of a stored block reloads it, so the next partial
+                    // flush rewrites that block with its stored bytes rather than with stale buffer
+                    // contents. Bytes past its stored end read as zeros.
+                    Array.Clear(m_BlockBuffer, 0, m_BlockBuffer.Length);
                     byte[] block = m_Publisher.GetDataBlock(m_PublishTime, m_RegionGUID, m_TableName, m_Position);
                     if (block != null)
                     {
-                        Buffer.BlockCopy(block, 0, m_BlockBuffer, 0, m_BufferPos);
+                        m_BufferLength = Math.Min(block.Length, m_BlockBuffer.Length);
+                        Buffer.BlockCopy(block, 0, m_BlockBuffer, 0, m_BufferLength);
                         // The reloaded bytes already match storage, so nothing is pending.
                         m_bFlushed = true;
                     }
@@ -125,10 +130,11 @@ namespace SelreLix
 
         public override void Flush()
         {
-            // Only a partly filled block is sent here; whole blocks were already sent by Write.
+            // Only a partly filled block is sent here; whole blocks were already sent by Write. It
+            // is sent with its stored bytes past the write position.
             if (!m_bFlushed && m_BufferPos > 0)
             {
-                m_Publisher.SetDataBlock(m_PublishTime, m_RegionGUID, m_TableName, m_Position, m_BlockBuffer, 0, m_BufferPos);
+                m_Publisher.SetDataBlock(m_PublishTime, m_RegionGUID, m_TableName, m_Position, m_BlockBuffer, 0, Math.Max(m_BufferPos, m_BufferLength));
                 m_bFlushed = true;
             }
         }
@@ -156,6 +162,7 @@ namespace SelreLix
                         Buffer.BlockCopy(buffer, offset, m_BlockBuffer, m_BufferPos, thisCount);
                         m_Publisher.SetDataBlock(m_PublishTime, m_RegionGUID, m_TableName, m_Position, m_BlockBuffer, 0, (int)m_BlockBuffer.Length);
                         m_BufferPos = 0;
+                        m_BufferLength = 0;
                     }
                     // thisCount equals the block size when the buffer was empty, so offset and
                     // count stay in step with the data sent.
