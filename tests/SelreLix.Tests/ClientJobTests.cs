@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -23,18 +24,21 @@ namespace SelreLix.Tests
 	public class ClientJobTests
 	{
 		/// <summary>
-		/// An application that answers the client's re-login request by cancelling the call.
+		/// An application that answers the client's re-login request by cancelling the call (with
+		/// Cancel false, by doing nothing).
 		/// </summary>
 		private class CancellingSyncApp : ISyncApp
 		{
 			public List<ClientBase> LoginRequests = new List<ClientBase>();
+			public bool Cancel = true;
 
 			public void Do(Action action) { action(); }
 
 			public void SetSyncServiceRequiresLogin(ClientBase client)
 			{
 				LoginRequests.Add(client);
-				throw new OperationCanceledException("Login required");
+				if (Cancel)
+					throw new OperationCanceledException("Login required");
 			}
 		}
 
@@ -205,6 +209,21 @@ namespace SelreLix.Tests
 			client.SyncApp = app;
 			Assert.ThrowsAny<OperationCanceledException>(() => client.GetVersionRequirements());
 			Assert.Equal(new ClientBase[] { client }, app.LoginRequests);
+
+			// Without a SyncApp, or when the re-login brings no valid key, the 401 ends the call.
+			client.SyncApp = null;
+			AssertEndsWith401(client);
+			app = new CancellingSyncApp() { Cancel = false };
+			client.SyncApp = app;
+			AssertEndsWith401(client);
+			Assert.Equal(new ClientBase[] { client }, app.LoginRequests);
+		}
+
+		private static void AssertEndsWith401(PdbSyncRemotableClient client)
+		{
+			Task call = client.GetVersionRequirementsAsync();
+			Assert.Same(call, Task.WhenAny(call, Task.Delay(TimeSpan.FromSeconds(30))).Result);
+			Assert.Contains("status 401", Assert.IsType<HttpResponseException>(call.Exception.InnerException).Message);
 		}
 
 		[Fact]

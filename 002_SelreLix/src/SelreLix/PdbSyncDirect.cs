@@ -898,6 +898,9 @@ WHERE StartTime >= @oldestStart;
           {
             log.DebugFormat("DetermineStartingPoint2Async - package not found - getting latest package");
             pkgEntry = await db.GetLatestMasterPackageAsync(selectedRegions);
+            if (pkgEntry == null)
+              throw CmnGeneral.DebugHelp.NEW_EXCEPTION("Unable to determine latest master package for {0}!",
+                                                        selectedRegions == null ? "any region" : String.Join(", ", selectedRegions));
           }
           log.DebugFormat("DetermineStartingPoint2Async - returning results ({0})", pkgEntry.PackageID);
           package = new MasterPackageInfo()

@@ -106,20 +106,25 @@ namespace SelreLix.WebApp.API
 
 		/// <summary>
 		/// Only a response wrapped around an UnauthorizedAccessException triggers a re-login
-		/// request. Every other error returns without throwing, and the loop then retries.
+		/// request, and only the call's first one: it returns, and the loop sends the request once
+		/// more. Every other error is thrown and ends the call.
 		/// </summary>
 		protected async Task HandleHttpErrorAsync(HttpClient client, Exception error, int errorCount)
 		{
+			// The call has failed already and throws its own error.
+			if(errorCount == int.MaxValue) { return; }
 			// User has canceled or invalidated the login session and needs to be re-logged in
 			if((error is HttpResponseException) && (((HttpResponseException) error).InnerException is UnauthorizedAccessException))
 			{
-				// Without an attached SyncApp the re-login request is skipped, but the handler
-				// still returns normally.
-				if(this.SyncApp != null)
+				// Without an attached SyncApp the re-login request is skipped, and the error ends
+				// the call.
+				if(this.SyncApp != null && errorCount == 1)
 				{
 					this.SyncApp.Do(() => this.SyncApp.SetSyncServiceRequiresLogin(this));
+					return;
 				}
 			}
+			throw error;
 		}
 
 		/// <summary>
