@@ -47,9 +47,9 @@ namespace SelreLix
                 using (var db = new PdbDataContext(m_ConnectionString, null, false, true, true, false))
                 {
                     // Paging starts one past the newest ApplyOrder so the first page's "<"
-                    // condition still includes the newest package. Each page then moves backwards
-                    // to just below the oldest row seen so far.
-                    long minOrder = db._PackageHistory.Max(p => p.ApplyOrder) + 1;
+                    // condition still includes the newest package (at 1 with no history). Each
+                    // page then moves backwards to just below the oldest row seen so far.
+                    long minOrder = (db._PackageHistory.Max(p => (long?)p.ApplyOrder) ?? 0) + 1;
                     const string sql = @"
 SELECT TOP(1000) ph.ApplyOrder, ph.PackageID, ph.Signature, ph.SignatureTime, ph.AffectedRegion AS Region,
        ph.Description, ph.UserGUID,
@@ -361,8 +361,19 @@ ORDER BY ph.ApplyOrder DESC;
                 SearchPackage_ListView.Items.Clear();
                 Results_TextBlock.Text = $"Searching... (0 results)";
                 // The Progress was created on the UI thread, so ReportSearchProgress runs on the
-                // UI thread even though DoSearch runs on a pool thread.
-                m_ActiveSearch.m_SearchTask = Task.Run(() => m_ActiveSearch.DoSearch());
+                // UI thread even though DoSearch runs on a pool thread. The lambda keeps this
+                // search, since Stop or a new search may change m_ActiveSearch before it runs.
+                var search = m_ActiveSearch;
+                search.m_SearchTask = Task.Run(() => search.DoSearch());
+                // A search that fails (a database error) ends like a finished one, with its error
+                // shown.
+                search.m_SearchTask.ContinueWith(t =>
+                {
+                    DebugHelp.StdException(log, t.Exception.InnerException);
+                    if (ReferenceEquals(search, m_ActiveSearch))
+                        MessageBox.Show(this, t.Exception.InnerException.Message);
+                    ReportSearchProgress(new Tuple<SearchParameters, PackageDisplayInfo>(search, null));
+                }, System.Threading.CancellationToken.None, TaskContinuationOptions.OnlyOnFaulted, TaskScheduler.FromCurrentSynchronizationContext());
                 SetSearchState(true);
             }
             else

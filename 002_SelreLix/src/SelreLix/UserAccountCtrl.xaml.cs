@@ -102,8 +102,14 @@ namespace SelreLix
         {
             set
             {
+                // Clearing drops the account's region selections, and the region combo's handler
+                // would reset its home region, so the account is taken with its selections first
+                // and set again once the lists are rebuilt.
+                var account = DataContext == null ? null : UserAccount;
+                RegionComboBox.SelectionChanged -= RegionSelectionChanged;
                 RegionComboBox.Items.Clear();
                 RestrictRetrievalRegionsListBox.Items.Clear();
+                RegionComboBox.SelectionChanged += RegionSelectionChanged;
 
                 // Create a pseudo Region for the global access region (not an element in the region database).
                 // Add it to the region combo only, however, since it should not restrict databases.
@@ -122,8 +128,9 @@ namespace SelreLix
                     var items3 = RestrictRetrievalRegionsListBox.Items;
                     items3.Add(new ListBoxItem() { Content = region.Name, Tag = region });
                 }
-                // Regions can be assigned after UserAccount, and clearing the combos drops the
-                // current selections, so UpdateUI runs again.
+                // Regions can be assigned after UserAccount.
+                if (account != null)
+                    UserAccount = account;
                 UpdateUI();
             }
         }
@@ -176,9 +183,9 @@ namespace SelreLix
                 bool bAdmin = ActiveClaims.PrivilegeLevel == PdbUserManagement.PDB_PRIVILEGE_LEVEL.Administrator;
                 bool bManager = ActiveClaims.PrivilegeLevel == PdbUserManagement.PDB_PRIVILEGE_LEVEL.Manager;
                 // Managers can modify accounts only when the admin option allows it, and never an
-                // account whose stored level is Administrator. This reads Privilege.Value before
-                // the null default further down, so a null Privilege throws here.
-                bool bModify = bAdmin || (AdminOptions.ManagerCanAdministerUserAccounts && bManager && userConfig.Privilege.Value != (int)PdbUserManagement.PDB_PRIVILEGE_LEVEL.Administrator);
+                // account whose stored level is Administrator. A null Privilege, which becomes the
+                // most restrictive level further down, is not Administrator.
+                bool bModify = bAdmin || (AdminOptions.ManagerCanAdministerUserAccounts && bManager && userConfig.Privilege != (int)PdbUserManagement.PDB_PRIVILEGE_LEVEL.Administrator);
                 // Bit 64 of the signed-in feature mask gates whether a manager may enable
                 // compliance.
                 bool bCompliance = ((int)ActiveClaims.FeatureMask & 64) != 0;
@@ -226,7 +233,7 @@ namespace SelreLix
                     // Demotes the edited account to Manager as soon as a non-administrator editor
                     // with modify rights views it, so the Administrator level cannot be saved by a
                     // manager.
-                    if (userConfig.Privilege.Value == (int)PdbUserManagement.PDB_PRIVILEGE_LEVEL.Administrator)
+                    if (userConfig.Privilege == (int)PdbUserManagement.PDB_PRIVILEGE_LEVEL.Administrator)
                         userConfig.Privilege = (int)PdbUserManagement.PDB_PRIVILEGE_LEVEL.Manager;      // A manager can set this.
                 }
 

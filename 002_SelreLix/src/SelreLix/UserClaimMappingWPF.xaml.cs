@@ -281,7 +281,7 @@ namespace SelreLix {
       RegionType_ComboBox.SelectedItem=m_ValueTypeDescription.Where(t => t.MapType==UserClaimMapping.Region.MapType).SingleOrDefault();
       RegionClaim_TextBox.Text=UserClaimMapping.Region.ClaimType??"";
       // The stored value is matched against r, including the "All Regions" entry. If nothing
-      // matches, the combo stays empty and saving fails at the cast of its selection.
+      // matches, the combo stays empty and saving keeps the stored value.
       Regions_ComboBox.SelectedItem=r.Where(ri => PdbSettings.GuidsAreEqual(ri.GUID,UserClaimMapping.Region.ClaimValue)).SingleOrDefault();
 
       RetrievalType_ComboBox.SelectedItem=m_ValueTypeDescription.Where(t => t.MapType==UserClaimMapping.DatabaseRetrieval.MapType).SingleOrDefault();
@@ -381,8 +381,8 @@ namespace SelreLix {
         UserClaimMapping.Region.MapType=(RegionType_ComboBox.SelectedItem as ValueTypeDescription).MapType;
         UserClaimMapping.Region.ClaimType=RegionClaim_TextBox.Text;
         // The region combo's selection is saved whatever the map type is, even though the combo is
-        // only visible for DefaultValue. One region must therefore always be selected.
-        UserClaimMapping.Region.ClaimValue=((PdbDataContext.RegionInfo)Regions_ComboBox.SelectedItem).GUID;
+        // only visible for DefaultValue. With none selected, the stored value stays.
+        UserClaimMapping.Region.ClaimValue=(Regions_ComboBox.SelectedItem as PdbDataContext.RegionInfo)?.GUID ?? UserClaimMapping.Region.ClaimValue;
 
         UserClaimMapping.DatabaseRetrieval.MapType=(RetrievalType_ComboBox.SelectedItem as ValueTypeDescription).MapType;
         UserClaimMapping.DatabaseRetrieval.ClaimType=RetrievalClaim_TextBox.Text;
