@@ -172,7 +172,7 @@ namespace SelreLix
           // After the procedures are rebuilt, only the procedure schema changes, to 20; main and
           // sync schema are written back unchanged. Both steps share one transaction, so a failure
           // leaves both untouched.
-          PdbSettings.SetSchema(sp, mainSchema, syncSchema, 20);
+          PdbSettings.SetSchema(sp, mainSchema, syncSchema, PdbSchema.CurrentProcSchema);
           sp.Commit();
         }
         catch (Exception ex)
@@ -2044,8 +2044,8 @@ SELECT CASE WHEN(EXISTS
                 info.Schema = new SchemaInfo()
                 {
                   MainSchema = db.Schema.MainSchema,
-                  SyncSchema = 9,
-                  ProcSchema = 20,
+                  SyncSchema = PdbSchema.CurrentSyncSchema,
+                  ProcSchema = PdbSchema.CurrentProcSchema,
                 };
                 publisher.SetPublishInfo(info);
               }
