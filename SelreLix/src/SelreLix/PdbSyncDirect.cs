@@ -818,8 +818,7 @@ WHERE StartTime >= @oldestStart;
       // Blocks on a pool thread, and .Result wraps any error in AggregateException.
       return Task.Run(async () =>
       {
-        var package = await GetLatestMasterPackage2Async(selectedRegions);
-        return package;
+        return await GetLatestMasterPackage2Async(selectedRegions);
       }
       ).Result.ID;
     }
@@ -871,8 +870,7 @@ WHERE StartTime >= @oldestStart;
     {
       return Task.Run(async () =>
       {
-        var point = await DetermineStartingPoint2Async(latestMasterPackageID, selectedRegions);
-        return point;
+        return await DetermineStartingPoint2Async(latestMasterPackageID, selectedRegions);
       }
       ).Result.ID;
     }
@@ -927,8 +925,7 @@ WHERE StartTime >= @oldestStart;
     {
       return Task.Run(async () =>
       {
-        var info = await GetMasterPackageInfo2Async(afterPackageID, selectedRegions);
-        return info;
+        return await GetMasterPackageInfo2Async(afterPackageID, selectedRegions);
       }
       ).Result;
     }
@@ -2549,12 +2546,10 @@ SELECT CASE WHEN(EXISTS
 
     public PdbUserConfig[] GetUserAccounts(string searchTerm = null)
     {
-      PdbUserConfig[] accounts = Task.Run(async () =>
+      return Task.Run(async () =>
       {
         return await GetUserAccounts2Async(searchTerm);
       }).Result;
-
-      return accounts;
     }
 
     public Task<PdbUserConfig2[]> GetUserAccounts2Async(string searchTerm = null)
@@ -2683,8 +2678,7 @@ SELECT CASE WHEN(EXISTS
     {
       return Task.Run(async () =>
       {
-        var result = await GetUserDetail2Async(userGUID);
-        return result;
+        return await GetUserDetail2Async(userGUID);
       }
       ).Result;
     }
@@ -2961,12 +2955,10 @@ SELECT CASE WHEN(EXISTS
         ? (PdbUserConfig2)newUser 
         : new PdbUserConfig2(newUser);
 
-      var task = Task.Run(async () =>
+      return Task.Run(async () =>
       {
         return await CreateUserAccount2Async(newUser2, password);
-      });
-
-      return task.Result;
+      }).Result;
     }
 
     public async Task<PdbUserConfig2> CreateUserAccount2Async(PdbUserConfig2 newUser, string password )
