@@ -69,8 +69,8 @@ namespace SelreLix
 			// sync 9, proc 20) and the database has a main schema (not 0). At least one part must
 			// also be behind. For example, main equal, sync 9 and proc 18 qualifies; main, 9 and
 			// 20 does not.
-			if (dbSchema <= defaultSchema.MainSchema && syncSchema <= 9 && procSchema <= 20 && dbSchema != 0 &&
-				(dbSchema != defaultSchema.MainSchema || syncSchema != 9 || procSchema != 20))
+			if (dbSchema <= defaultSchema.MainSchema && syncSchema <= PdbSchema.CurrentSyncSchema && procSchema <= PdbSchema.CurrentProcSchema && dbSchema != 0 &&
+				(dbSchema != defaultSchema.MainSchema || syncSchema != PdbSchema.CurrentSyncSchema || procSchema != PdbSchema.CurrentProcSchema))
 			{
 				bool bUpdate = false;
 				// The backup copies the database file, so it is only attempted for LocalDB
@@ -79,7 +79,7 @@ namespace SelreLix
 
 				// Here only the proc schema is behind, so the upgrade runs without asking and
 				// without a backup.
-				if (dbSchema == defaultSchema.MainSchema && syncSchema == 9)
+				if (dbSchema == defaultSchema.MainSchema && syncSchema == PdbSchema.CurrentSyncSchema)
 				{
 					bUpdate = true;
 					bCreateBackup = false;
