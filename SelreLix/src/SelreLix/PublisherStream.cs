@@ -155,12 +155,12 @@ namespace SelreLix
                     // without a copy.
                     if (m_BufferPos == 0)
                     {
-                        m_Publisher.SetDataBlock(m_PublishTime, m_RegionGUID, m_TableName, m_Position, buffer, offset, (int)m_BlockBuffer.Length);
+                        m_Publisher.SetDataBlock(m_PublishTime, m_RegionGUID, m_TableName, m_Position, buffer, offset, m_BlockBuffer.Length);
                     }
                     else
                     {
                         Buffer.BlockCopy(buffer, offset, m_BlockBuffer, m_BufferPos, thisCount);
-                        m_Publisher.SetDataBlock(m_PublishTime, m_RegionGUID, m_TableName, m_Position, m_BlockBuffer, 0, (int)m_BlockBuffer.Length);
+                        m_Publisher.SetDataBlock(m_PublishTime, m_RegionGUID, m_TableName, m_Position, m_BlockBuffer, 0, m_BlockBuffer.Length);
                         m_BufferPos = 0;
                         m_BufferLength = 0;
                     }
