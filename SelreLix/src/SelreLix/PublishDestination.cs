@@ -38,15 +38,15 @@ namespace SelreLix
         {
             PublishDestination dest = new PublishDestination();
             // Only the first colon splits the string, so the location may itself contain colons.
-            int semiColonIndex = destinationStr.IndexOf(':');
-            if(semiColonIndex < 0)
+            int colonIndex = destinationStr.IndexOf(':');
+            if(colonIndex < 0)
             {
                 throw new System.ArgumentException("Invalid destination!");
             }
             // The type must match an enum name exactly, case included; Enum.Parse throws
             // otherwise.
-            dest.DestinationType = (TYPE)System.Enum.Parse(typeof(TYPE), destinationStr.Substring(0, semiColonIndex));
-            dest.Location = destinationStr.Substring(semiColonIndex + 1);
+            dest.DestinationType = (TYPE)System.Enum.Parse(typeof(TYPE), destinationStr.Substring(0, colonIndex));
+            dest.Location = destinationStr.Substring(colonIndex + 1);
             return dest;
         }
     }
