@@ -378,9 +378,9 @@ namespace SelreLix.WebApp.API
 		/// </summary>
 		public async Task SetVersionRequirements2Async(SelreLix.WebApp.API.VersionRequirements requirements, byte[] cert)
 		{
-			var ___inParams__ = new SetVersionRequirements2AsyncInputParameters();
-			___inParams__.requirements = requirements;
-			___inParams__.cert = cert;
+			var inParams = new SetVersionRequirements2AsyncInputParameters();
+			inParams.requirements = requirements;
+			inParams.cert = cert;
 			HttpClient client = GetHttpClient();
 			Exception errorException = null;
 			try
@@ -393,7 +393,7 @@ namespace SelreLix.WebApp.API
 					HttpResponseMessage response;
 					// The body is posted with Formatters[0], so the certificate bytes travel
 					// BSON-encoded together with the requirements.
-					try { response = await client.PostAsync<SetVersionRequirements2AsyncInputParameters>(fullAddress, ___inParams__, Formatters[0]); }
+					try { response = await client.PostAsync<SetVersionRequirements2AsyncInputParameters>(fullAddress, inParams, Formatters[0]); }
 					catch(TaskCanceledException ex) { throw new TimeoutException("Timed out waiting for web API to respond!", ex); }
 					using(response)
 					{
