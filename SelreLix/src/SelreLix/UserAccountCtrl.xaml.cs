@@ -120,13 +120,11 @@ namespace SelreLix
 
                 foreach (var region in value)
                 {
-                    var items2 = RegionComboBox.Items;
-                    items2.Add(new ListBoxItem() { Content = region.Name, Tag = region });
+                    items.Add(new ListBoxItem() { Content = region.Name, Tag = region });
 
                     // The restriction list holds only real regions, so its indexes are offset by
                     // one from the region combo.
-                    var items3 = RestrictRetrievalRegionsListBox.Items;
-                    items3.Add(new ListBoxItem() { Content = region.Name, Tag = region });
+                    RestrictRetrievalRegionsListBox.Items.Add(new ListBoxItem() { Content = region.Name, Tag = region });
                 }
                 // Regions can be assigned after UserAccount.
                 if (account != null)
