@@ -63,7 +63,7 @@ namespace RaldaVo.SiteLicensing
 		{
 			string sIErrorCode;
 			string[] sArray = SplitParams(Params);
-			InvalidResponse iXMLResponse;
+			InvalidResponse response;
 			int iErrorCode; 
 
 			// At least two fields are required, but only the first one, the error code, is read.
@@ -75,11 +75,11 @@ namespace RaldaVo.SiteLicensing
 				// values is still accepted.
 				iErrorCode = (int) Enum.Parse(typeof(ERROR_CODE), sIErrorCode);
 
-				iXMLResponse = new InvalidResponse((InvalidResponse.ERROR_CODE) iErrorCode);
+				response = new InvalidResponse((InvalidResponse.ERROR_CODE) iErrorCode);
 			}
 			else
 				throw new ArgumentException();
-			return iXMLResponse;
+			return response;
 		}	//	public static InvalidResponse FromParams(string Params)
 	
 		
