@@ -17,7 +17,7 @@ using static PdbLoginCommon.PdbUserManagement;
 namespace SelreLix.Tests
 {
 	/// <summary>
-	/// The jobs through PdbSyncRemotableClient against the running service, and the paths the client
+	/// The service calls through PdbSyncRemotableClient against the running service, and the paths the client
 	/// rests on: 401, a server-side exception in _Error, out parameters.
 	/// </summary>
 	[Collection("Service")]

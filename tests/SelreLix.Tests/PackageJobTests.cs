@@ -19,7 +19,7 @@ using SqlServerStandIn;
 namespace SelreLix.Tests
 {
 	/// <summary>
-	/// Jobs 6-9 of DESIGN.md: change packages uploaded in sessions and applied by the background
+	/// Change packages uploaded in sessions and applied by the background
 	/// task, local changes packaged, master and active packages listed and downloaded, tasks followed
 	/// and cancelled.
 	/// </summary>

@@ -22,8 +22,8 @@ using SqlServerStandIn;
 namespace SelreLix.Tests
 {
 	/// <summary>
-	/// Job 10 of DESIGN.md (publishing regions and reading the publication back) and the import half
-	/// of job 12 (a second database set up from a publication), through the client and PdbSyncRemote.
+	/// Publishing regions and reading the publication back, and a second database set up from a
+	/// publication, through the client and PdbSyncRemote.
 	/// </summary>
 	[Collection("Service")]
 	public class PublishJobTests : IDisposable

@@ -16,7 +16,7 @@ namespace SelreLix.Tests
 	using PDB_PRIVILEGE_LEVEL = PdbUserManagement.PDB_PRIVILEGE_LEVEL;
 
 	/// <summary>
-	/// Jobs 1-5, 11 and 12 of DESIGN.md, called on PdbSyncRemote as the controller calls it: a new
+	/// The service calls on PdbSyncRemote, made as the controller makes them: a new
 	/// instance per call sequence, with the claims of GetLoginClaims active on the calling thread.
 	/// </summary>
 	[Collection("Service")]
