@@ -162,7 +162,7 @@ namespace SelreLix.Tests
 				DatabaseInfo info = sync.GetSyncDatabaseInfoAsync().Result;
 				Assert.Equal(databaseID, info.DatabaseID);
 				Assert.Equal(ConstDef.Num.PDB_MAX_SYNCH_SCHEMA, info.Schema.MainSchema);
-				Assert.Equal(20, info.Schema.ProcSchema);
+				Assert.Equal(PdbSchema.CurrentProcSchema, info.Schema.ProcSchema);
 			}
 		}
 

@@ -60,7 +60,7 @@ namespace SelreLix.Tests
 @"SELECT @count = COUNT_BIG(*) FROM PdbConfig_Local WHERE Name IN (SELECT [Value] FROM @names);
 SELECT Value FROM PdbConfig_Local WHERE Name IN (SELECT [Value] FROM @names) ORDER BY Name;", names, count).ToArray();
 
-				Assert.Equal(new[] { ConstDef.Num.PDB_MAX_SYNCH_SCHEMA.ToString(), "9" }, values);
+				Assert.Equal(new[] { ConstDef.Num.PDB_MAX_SYNCH_SCHEMA.ToString(), PdbSchema.CurrentSyncSchema.ToString() }, values);
 				Assert.Equal(2L, count.GetParamValue<long>());
 			}
 		}
