@@ -373,7 +373,7 @@ namespace PdbDataModel
 			else if (type == typeof(DateTime)) p = new SqlParameter(name, SqlDbType.DateTime);
 			else if (type == typeof(byte[])) p = new SqlParameter(name, SqlDbType.VarBinary, -1);
 			else throw new NotSupportedException("Column type " + type.Name);
-			p.Value = (value == null || value.Type == JTokenType.Null) ? (object)DBNull.Value : value.ToObject(type);
+			p.Value = (value == null || value.Type == JTokenType.Null) ? DBNull.Value : value.ToObject(type);
 			return p;
 		}
 
