@@ -436,12 +436,11 @@ namespace SqlServerStandIn
 		{
 			string name = NormalizeVarName(p.Name);
 			string typeName = p.SqlType;
-			List<ColumnInfo> ttCols = typeName != null ? m_Catalog.TableTypeColumns(typeName) : null;
-			if (p.TableRows != null && ttCols == null)
+			List<ColumnInfo> cols = typeName != null ? m_Catalog.TableTypeColumns(typeName) : null;
+			if (p.TableRows != null && cols == null)
 				throw new SqlErrorException(2715, $"Column, parameter, or variable {name}: Cannot find data type {typeName}.");
-			if (ttCols != null)
+			if (cols != null)
 			{
-				var cols = ttCols;
 				var ti = CreateTempTable(frame, "_tvp_", cols);
 				if (p.TableRows != null && p.TableRows.Count > 0)
 				{
@@ -609,9 +608,8 @@ namespace SqlServerStandIn
 			var tr = new SqlTranslator(this);
 			List<OutCol> cols;
 			string sql = tr.SelectStatement(s, null, out cols);
-			string[] decl = null;
-			List<object[]> rows = null;
-			rows = Rows(sql, tr, out decl);
+			string[] decl;
+			List<object[]> rows = Rows(sql, tr, out decl);
 			if (cols.Any(c => c.AssignTo != null))
 			{
 				if (cols.Any(c => c.AssignTo == null))
