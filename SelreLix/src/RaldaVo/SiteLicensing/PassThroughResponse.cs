@@ -53,8 +53,7 @@ namespace RaldaVo.SiteLicensing
 		{
 			// There is no text form, so callers that log or compare GetAsString see an empty
 			// string here.
-			string sResult="";
-			return sResult;
+			return "";
 		}
 	}	//	class PassThroughResponse : Response
 }	//	namespace RaldaVo.SiteLicensing
