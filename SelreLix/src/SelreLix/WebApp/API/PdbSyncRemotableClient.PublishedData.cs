@@ -146,11 +146,11 @@ namespace SelreLix.WebApp.API
 		{
 			// Blocks the calling thread until the asynchronous call completes. Exceptions reach
 			// the caller unwrapped rather than inside an AggregateException.
-			var _outParams_ = GetPublishedDataSizeAsync(publishTime, selectedRegions).WaitAndUnwrapException();
+			var outParamsSet = GetPublishedDataSizeAsync(publishTime, selectedRegions).WaitAndUnwrapException();
 			// The block size comes back as a separate output member of the same response as the
 			// total size.
-			blockSize = _outParams_.blockSize;
-			return _outParams_._ReturnValue_;
+			blockSize = outParamsSet.blockSize;
+			return outParamsSet._ReturnValue_;
 		}
 
 		/// <summary>

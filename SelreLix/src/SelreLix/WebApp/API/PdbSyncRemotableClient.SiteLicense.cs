@@ -25,11 +25,11 @@ namespace SelreLix.WebApp.API
         /// <seealso cref="IPdbSyncRemotable.ReportSyncEndedAsync(long, string, long, long)"/>
         public async Task ReportSyncEndedAsync(long syncID, string errorMessage, long bytesPushed, long bytesPulled)
         {
-            ReportSyncEndedInputParameters _InParams_;
-            _InParams_.syncID = syncID;
-            _InParams_.errorMessage = errorMessage;
-            _InParams_.bytesPushed = bytesPushed;
-            _InParams_.bytesPulled = bytesPulled;
+            ReportSyncEndedInputParameters inParams;
+            inParams.syncID = syncID;
+            inParams.errorMessage = errorMessage;
+            inParams.bytesPushed = bytesPushed;
+            inParams.bytesPulled = bytesPulled;
             HttpClient client = this.GetHttpClient();
             Exception errorException = null;
             ReportSyncEndedOutputParameters result;
@@ -50,7 +50,7 @@ namespace SelreLix.WebApp.API
                     {
                         // The request body is written with the first formatter only, while the
                         // reply may be read with any formatter in the list.
-                        httpResult = await client.PostAsync<ReportSyncEndedInputParameters>(fullAddress, _InParams_, Formatters[0]);
+                        httpResult = await client.PostAsync<ReportSyncEndedInputParameters>(fullAddress, inParams, Formatters[0]);
                     }
                     catch (TaskCanceledException cancelEx)
                     {
@@ -116,8 +116,8 @@ namespace SelreLix.WebApp.API
         public async Task<byte[]> HandleSiteLicenseRequestAsync(byte[] reqData)
         {
             OutputWrapper<byte[]> _ReturnValue_ = default;
-            HandleSiteLicenseRequestAsyncInputParameters _InParams_;
-            _InParams_.reqData = reqData;
+            HandleSiteLicenseRequestAsyncInputParameters inParams;
+            inParams.reqData = reqData;
             HttpClient client = this.GetHttpClient();
             Exception errorException = null;
             try
@@ -131,7 +131,7 @@ namespace SelreLix.WebApp.API
                     HttpResponseMessage httpResult;
                     try
                     {
-                        httpResult = await client.PostAsync<HandleSiteLicenseRequestAsyncInputParameters>(fullAddress, _InParams_, Formatters[0]);
+                        httpResult = await client.PostAsync<HandleSiteLicenseRequestAsyncInputParameters>(fullAddress, inParams, Formatters[0]);
                     }
                     catch (TaskCanceledException cancelEx)
                     {

@@ -232,8 +232,8 @@ namespace SelreLix.WebApp.API
 		/// </summary>
 		public bool CheckForRemoteChanges(out long taskID)
 		{
-			CheckForRemoteChangesOutputParameters __result__ = CmnGeneral.TaskExtensions.WaitAndUnwrapException(CheckForRemoteChangesAsync());
-			taskID = __result__.taskID; return __result__._ReturnValue_;
+			CheckForRemoteChangesOutputParameters outParamsSet = CmnGeneral.TaskExtensions.WaitAndUnwrapException(CheckForRemoteChangesAsync());
+			taskID = outParamsSet.taskID; return outParamsSet._ReturnValue_;
 		}
 		public async Task<CheckForRemoteChangesOutputParameters> CheckForRemoteChangesAsync()
 		{
@@ -565,8 +565,8 @@ namespace SelreLix.WebApp.API
 		/// </summary>
 		public PdbClaims GetLoginClaims(string userName, string password, out string masterConnection)
 		{
-			GetLoginClaimsOutputParameters __result__ = CmnGeneral.TaskExtensions.WaitAndUnwrapException(GetLoginClaimsAsync(userName, password));
-			masterConnection = __result__.masterConnection; return __result__._ReturnValue_;
+			GetLoginClaimsOutputParameters outParamsSet = CmnGeneral.TaskExtensions.WaitAndUnwrapException(GetLoginClaimsAsync(userName, password));
+			masterConnection = outParamsSet.masterConnection; return outParamsSet._ReturnValue_;
 		}
 		/// <summary>
 		/// The full output object is returned so that the synchronous wrapper can split out
