@@ -214,6 +214,9 @@ INSERT INTO PdbJobEquipment (EquipmentGUID, JobGUID, RegionGUID, EquipmentName) 
 			using (PdbSyncRemote sync = new PdbSyncRemote(() => "127.0.0.1"))
 				Assert.Throws<SecurityException>(() => sync.PublishRegions("Wrong#Publish42"));
 			DateTime t = PublishAndWait(client, RobotPassword, null, null);
+			// A reader asks for the size first, as that points GetPublishedData at the current destination.
+			int blockSize;
+			client.GetPublishedDataSize(t, new[] { RegionA }, out blockSize);
 
 			DatabaseInfo master = client.GetSyncDatabaseInfoAsync().Result;
 			using (TdsServer server = new TdsServer(new SqlEngine(Path.Combine(m_Folder, "copy.db")), 0))
