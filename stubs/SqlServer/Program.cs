@@ -26,7 +26,6 @@ namespace SqlServerStandIn
 				AppDomain.CurrentDomain.ProcessExit += (sender, e) => stop.Set();
 				stop.Wait();
 			}
-			((object)engine as IDisposable)?.Dispose();
 			return 0;
 		}
 	}
