@@ -14,8 +14,8 @@ namespace RaldaVo.SiteLicensing
 	/// here, anything else with INV.
 	/// </SUMMARY>
 	/// <REMARKS>
-	/// The repository holds no cipher for the Encrypt flag of the responses, nor for requests, so
-	/// requests are read and responses written as their plain ASCII text.
+	/// No cipher is applied for the Encrypt flag of the responses, nor to requests: requests are
+	/// read and responses written as their plain ASCII text.
 	/// </REMARKS>
 	internal abstract class PdbSiteLicenseHandler
 	{
